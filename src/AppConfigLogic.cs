@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Web;
 using System.Web.Configuration;
 using WelroFen.Common;
-using WelroFen.Exceptions;
 using WelroFen.Targets;
 
 namespace WelroFen

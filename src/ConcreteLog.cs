@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Xml;
-using WelroFen.Exceptions;
 using WelroFen.Targets;
 
 namespace WelroFen
@@ -83,6 +82,7 @@ namespace WelroFen
                 lock (Locker)
                 {
                     _config = value;
+                    Log.Config = value;
                 }
             }
         }
@@ -373,8 +373,8 @@ namespace WelroFen
 
         public void LogException(Exception ex)
         {
-            // Turns on every level except Error before logging, so later Debug and Info calls are
-            // also recorded. The change is never undone here.
+            // Turns on every level before logging, so later Debug and Info calls are also recorded.
+            // The change is never undone here.
             AutoIncreaseLevelIfEnabled();
             Error(ObjectLogging.GetExceptionLines(ex,string.Empty));
         }
@@ -513,6 +513,7 @@ namespace WelroFen
                 Config.IsDebugEnabled = true;
                 Config.IsInfoEnabled = true;
                 Config.IsWarnEnabled = true;
+                Config.IsErrorEnabled = true;
                 Config.IsFatalEnabled = true;
             }
         }
@@ -551,6 +552,7 @@ namespace WelroFen
 
             lock (Locker)
             {
+                bool duplicate = Config.IgnoreDuplicates && HasReachedMaxDuplicates(message, additionalInfo);
                 foreach (BaseTarget target in Config.Targets)
                 {
                     try
@@ -561,7 +563,7 @@ namespace WelroFen
                         target.ParentLog = this;
                         var entry = BuildLogEntry(level, message, bytes);
                         entry.AdditionalData = additionalInfo;
-                        if (!FilteredOut(target, entry))
+                        if (!FilteredOut(target, entry, duplicate))
                         {
                             target.LogMessageEntry(entry);
                             target.LogCount++;
@@ -591,7 +593,7 @@ namespace WelroFen
                 BinaryData = bytes};
         }
 
-        private bool FilteredOut(ITarget target, LogEntry entry)
+        private bool FilteredOut(ITarget target, LogEntry entry, bool duplicate)
         {
             // Relies on LoggingLevel ordering; lower enum values are treated as less severe.
             if (entry.Level < target.MinimumLevel) return true;
@@ -608,18 +610,18 @@ namespace WelroFen
                 if (!string.IsNullOrEmpty(target.MachineNameFilter) && OneFilter(target.MachineNameFilter, entry.MachineName)) return true;
             }
 
-            // Runs after the per-target checks and uses state shared by all targets, so with
-            // several targets each one advances the same duplicate counter.
-            if (Config.IgnoreDuplicates && HasReachedMaxDuplicates(entry)) return true;
+            // The duplicate check runs once per call, before the targets, so every target drops the
+            // same repeats.
+            if (duplicate) return true;
 
             return false;
         }
 
-        private bool HasReachedMaxDuplicates(LogEntry entry)
+        private bool HasReachedMaxDuplicates(string message, string additionalInfo)
         {
             // Example: with MaxDuplicates 3, an original followed by repeats counts 1, 2, 3, so
             // the original and two repeats pass and the third repeat is dropped.
-            if (entry.Message == _lastMessage && entry.AdditionalData == _lastAdditional)
+            if (message == _lastMessage && additionalInfo == _lastAdditional)
             {
                 _duplicateCount++;
 
@@ -628,8 +630,8 @@ namespace WelroFen
             else
             {
                 _duplicateCount = 0;
-                _lastMessage = entry.Message;
-                _lastAdditional = entry.AdditionalData;
+                _lastMessage = message;
+                _lastAdditional = additionalInfo;
             }
 
             return false;

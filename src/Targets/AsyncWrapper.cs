@@ -170,7 +170,7 @@ namespace WelroFen.Targets
 					}
 				}
 
-				// When the thread that last started the worker has ended or is blocked, whatever
+				// When the thread that last started the worker has ended or is stopping, whatever
 				// is still queued is thrown away rather than written.
 				if ( IsThreadStopped( _parentThread ) )
 				{
@@ -200,7 +200,6 @@ namespace WelroFen.Targets
 			}
 
 			if ( !myThread.IsAlive ||
-				myThread.ThreadState == ThreadState.WaitSleepJoin ||
 				myThread.ThreadState == ThreadState.AbortRequested ||
 				myThread.ThreadState == ThreadState.Suspended ||
 				myThread.ThreadState == ThreadState.SuspendRequested ||

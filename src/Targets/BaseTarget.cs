@@ -444,9 +444,7 @@ namespace WelroFen.Targets
             sb.Replace("%Indent%", GetStackIndent(entry));
             sb.Replace("%Message%", ProcessField(entry.Message));
             sb.Replace("%LogTime%", ProcessField(entry.LogDate.ToString(DateFormat)));
-            // This placeholder has no closing percent sign, so in a template "%LastLogTime%"
-            // becomes the time followed by a stray "%".
-            sb.Replace("%LastLogTime", ProcessField(entry.LastLogTime.ToString(DateFormat)));
+            sb.Replace("%LastLogTime%", ProcessField(entry.LastLogTime.ToString(DateFormat)));
             // Invariant culture keeps the decimal separator a dot whatever the thread culture.
             sb.Replace("%TotalMilliseconds%", ProcessField(entry.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             sb.Replace("%TotalSeconds%", ProcessField(entry.ElapsedSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture)));
