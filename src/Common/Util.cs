@@ -263,12 +263,12 @@ namespace WelroFen.Common
 			// Replaces newlines with "|" character
 			input = input.Replace(Environment.NewLine, "|");
 
-			// Only commas trigger quoting, and embedded double quotes are not doubled. For
-			// example, a,b becomes "a,b".
+			// Only commas trigger quoting, and embedded double quotes are then doubled. For
+			// example, a,"b" becomes "a,""b""".
 			if (input.IndexOf(",") > -1)
 			{
 				// If using commas as a delimiter, then need to add quotes around it
-				input = String.Format(CultureInfo.InvariantCulture, "\"{0}\"", input);
+				input = String.Format(CultureInfo.InvariantCulture, "\"{0}\"", input.Replace("\"", "\"\""));
 			}
 
 			return input;

@@ -50,7 +50,7 @@ namespace WelroFen.Targets
             Header = @"<!DOCTYPE html PUBLIC ""-//W3C//DTD XHTML 1.0 Transitional//EN"" ""http://www.w3.org/TR/xhtml1/DTD/xhtml1-transitional.dtd""><html xmlns=""http://www.w3.org/1999/xhtml""><head><title>Tortalia Logger</title><link href=""log.css"" rel=""stylesheet"" type=""text/css"" /></head><body><table><thead><tr id=""headerrow""><th>Log Time</th><th>Message</th><th>Additional</th><th>Total Milliseconds</th><th>Log Level</th><th>Machine Name</th><th>User Name</th><th>Process Name</th><th>Calling Method</th><th>Line Number</th></tr></thead><tbody>" + Environment.NewLine;
             Footer = "</tbody></table></body></html>" + Environment.NewLine;
             // Each row's class is the level name, which must match a selector in log.css, e.g.
-            // level Warn gives class "Warn" and the .Warn colour.
+            // level WARN gives class "WARN" and the .WARN colour.
             MessageFormat = @"<tr class=""%LogLevel%""><td>%LogTime%</td><td>%Message%</td><td>%Additional%</td><td>%TotalMilliseconds%</td><td>%LogLevel%</td><td>%MachineName%</td><td>%UserName%</td><td>%ProcessName%</td><td>%CallingMethod%</td><td>%LineNumber%</td></tr>%NewLine%";
         }
 
@@ -115,31 +115,31 @@ namespace WelroFen.Targets
                 output.WriteLine("");
                 // These class names are case-sensitive in CSS and must match the level text
                 // written into each row's class attribute.
-                output.WriteLine(".Debug");
+                output.WriteLine(".DEBUG");
                 output.WriteLine("{");
                 output.WriteLine("\tbackground-color: #99FFCC;");
                 output.WriteLine("}");
 
                 output.WriteLine("");
-                output.WriteLine(".Info");
+                output.WriteLine(".INFO");
                 output.WriteLine("{");
                 output.WriteLine("\tbackground-color: #99FFFF;");
                 output.WriteLine("}");
 
                 output.WriteLine("");
-                output.WriteLine(".Warn");
+                output.WriteLine(".WARN");
                 output.WriteLine("{");
                 output.WriteLine("\tbackground-color: #FFFFCC;");
                 output.WriteLine("}");
 
                 output.WriteLine("");
-                output.WriteLine(".Error");
+                output.WriteLine(".ERROR");
                 output.WriteLine("{");
                 output.WriteLine("\tbackground-color: #FF99CC;");
                 output.WriteLine("}");
 
                 output.WriteLine("");
-                output.WriteLine(".Fatal");
+                output.WriteLine(".FATAL");
                 output.WriteLine("{");
                 output.WriteLine("\tbackground-color: #FA58F4;");
                 output.WriteLine("}");
