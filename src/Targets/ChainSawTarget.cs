@@ -85,11 +85,11 @@ namespace WelroFen.Targets
                 chainsawEntries.Replace("%thread%",
                                         "\"" + entry.ProcessName + "\"");
 
-            // Message and additional data are inserted without escaping.
+            // Message and additional data are XML-escaped, so they cannot break the event.
             chainsawEntries.Replace("%Message%",
-                                    entry.Message + System.Environment.NewLine + entry.AdditionalData);
+                                    Common.Util.ReplaceXMLCharacters(entry.Message + System.Environment.NewLine + entry.AdditionalData));
 
-            chainsawEntries.Replace("%CurrentAppDomain%",
+            chainsawEntries.Replace("%AppName%",
                                     "\"" + entry.CurrentAppDomain + "\"");
             chainsawEntries.Replace("%MachineName%",
                                     "\"" + entry.MachineName + "\"");

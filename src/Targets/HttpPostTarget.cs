@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 using System.Xml.Serialization;
 
 namespace WelroFen.Targets
@@ -33,9 +34,14 @@ namespace WelroFen.Targets
         public HttpPostTarget()
         {
             Name = nameof(HttpPostTarget);
-            // The fields are substituted without URL encoding here, so an '&' or '=' in a value
-            // splits the form fields unless FormatMessage encodes them.
+            // ProcessField URL-encodes each value, so an '&' or '=' in a value stays inside its
+            // form field.
             MessageFormat = @"Message=%Message%&LogTime=%LogTime%&LastMilliseconds=%TotalMilliseconds%&LogLevel=%LogLevel%&Machine=%MachineName%&User=%UserName%&Process=%ProcessName%&CallingMethod=%CallingMethod%&LineNumber=%LineNumber%&Additional=%Additional%";
+        }
+
+        protected override string ProcessField(string field)
+        {
+            return HttpUtility.UrlEncode(field);
         }
 
         public override bool LogMessage(LogEntry entry)

@@ -100,15 +100,16 @@ namespace WelroFen.Targets
 		#region private methods
 		private void OpenConnection()
 		{
-			if (_socket == null)
-			{
-				// The socket and endpoint are built lazily on first use and kept; changing Url
-				// afterwards has no effect until the endpoint is cleared.
-				_socket = new Socket(AddressFamily.Unspecified, SocketType.Dgram, ProtocolType.Udp);
-			}
 			if (_endpoint == null)
 			{
 				_endpoint = GetEndpoint(new Uri(Url), AddressFamily.Unspecified);
+			}
+			if (_socket == null)
+			{
+				// The socket and endpoint are built lazily on first use and kept; changing Url
+				// afterwards has no effect until the endpoint is cleared. The socket takes the
+				// endpoint's address family.
+				_socket = new Socket(_endpoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
 			}
 			_encoding = Encoding.UTF8;
 		}
