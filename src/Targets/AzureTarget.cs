@@ -96,9 +96,10 @@ namespace WelroFen.Targets
             {
                 string quotedTableName = QuoteTableName(TableName);
                 SqlCommand sqlCommand;
-                // Keeps the rows whose LogID is above max(LogID) - (MaxEntries + 1). Example: max
-                // 100 and MaxEntries 10 delete ids up to 89, keeping 11 rows if ids have no gaps.
-                sqlCommand = new SqlCommand("delete from " + quotedTableName + " where LogId <= (select max(LogID) from " + quotedTableName + ") - " + (MaxEntries + 1), _conn);
+                // Keeps the rows whose LogID is above max(LogID) - MaxEntries + 1, so the insert
+                // that follows leaves MaxEntries rows. Example: max 100 and MaxEntries 10 delete
+                // ids up to 91, keeping 9 rows if ids have no gaps.
+                sqlCommand = new SqlCommand("delete from " + quotedTableName + " where LogId <= (select max(LogID) from " + quotedTableName + ") - " + (MaxEntries - 1), _conn);
                 sqlCommand.CommandType = CommandType.Text;
                 sqlCommand.ExecuteNonQuery();
             }

@@ -101,9 +101,9 @@ namespace WelroFen.Targets
         {
             if (MaxEntries > 0)
             {
-                // Keeps the top MaxEntries + 1 ids. Example: max 500 with MaxEntries 100 removes
-                // ids up to 399.
-                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries + 1), _conn);
+                // Keeps the top MaxEntries - 1 ids, so the insert that follows leaves MaxEntries.
+                // Example: max 500 with MaxEntries 100 removes ids up to 401.
+                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.ExecuteNonQuery();
             }

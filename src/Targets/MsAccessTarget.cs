@@ -78,7 +78,7 @@ namespace WelroFen.Targets
             if (MaxEntries > 0)
             {
                 //delete command
-                var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries + 1), _conn);
+                var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.ExecuteNonQuery();
             }

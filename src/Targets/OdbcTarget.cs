@@ -26,7 +26,7 @@ namespace WelroFen.Targets
 
         private string _paramChar;
         /// <summary>
-        /// Default Parameter Character for named parameters
+        /// The parameter marker that each value of the insert takes
         /// </summary>
         public string ParameterCharacter
         {
@@ -35,12 +35,12 @@ namespace WelroFen.Targets
         }
 
         /// <summary>
-        /// Defaults the ParameterCharacter to @
+        /// Defaults the ParameterCharacter to ?, the marker ODBC drivers take
         /// </summary>
         public OdbcTarget()
         {
             Name = nameof(OdbcTarget);
-            ParameterCharacter = "@";
+            ParameterCharacter = "?";
         }
         #endregion
 
@@ -50,8 +50,10 @@ namespace WelroFen.Targets
         /// <param name="entry">The entry to log to the database</param>
         public override void InsertLogRecord(LogEntry entry)
         {
-            string sqlCmd = "insert into " + TableName + "(LogDate, Message, Additional, ElapsedMilliseconds, LogLevel, MachineName, UserName, ProcessName, CallingMethod, LineNumber)";
-            sqlCmd += "values(@LogDate, @Message,@Additional, @ElapsedMilliseconds, @LogLevel, @MachineName, @UserName, @ProcessName, @CallingMethod, @LineNumber)";
+            // ODBC binds by position: the columns and the bare markers follow the order in which
+            // the parameters are added below.
+            string sqlCmd = "insert into " + TableName + "(Message, Additional, LogDate, ElapsedMilliseconds, LogLevel, UserName, ProcessName, CallingMethod, MachineName, LineNumber)";
+            sqlCmd += "values(@, @, @, @, @, @, @, @, @, @)";
 
             // Every '@' in the statement becomes ParameterCharacter. Any literal '@' in TableName
             // changes too.
@@ -102,10 +104,10 @@ namespace WelroFen.Targets
         {
             if (MaxEntries > 0)
             {
-                // Deletes every row whose LogId is at most max minus (MaxEntries + 1). Example:
-                // max 1000 with MaxEntries 100 deletes ids up to 899 and keeps 900..1000, which is
-                // 101 rows. The method assumes ids are consecutive.
-                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries + 1), _conn);
+                // Deletes every row whose LogId is at most max - MaxEntries + 1. Example: max 1000
+                // with MaxEntries 100 deletes ids up to 901 and keeps 902..1000, 99 rows, so the
+                // insert that follows leaves 100. The method assumes ids are consecutive.
+                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.ExecuteNonQuery();
             }

@@ -101,9 +101,10 @@ namespace WelroFen.Targets
         {
             if (MaxEntries > 0)
             {
-                // Keeps the MaxEntries + 1 highest ids. Example: max 1000 with MaxEntries 100
-                // deletes ids up to 899. This assumes ids are consecutive.
-                var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries + 1), _conn);
+                // Keeps the MaxEntries - 1 highest ids, so the insert that follows leaves
+                // MaxEntries. Example: max 1000 with MaxEntries 100 deletes ids up to 901. This
+                // assumes ids are consecutive.
+                var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.ExecuteNonQuery();
             }

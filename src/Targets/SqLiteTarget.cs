@@ -99,9 +99,10 @@ namespace WelroFen.Targets
         {
             if (MaxEntries > 0)
             {
-                // Keeps the newest MaxEntries + 1 ids. Example: max 300 with MaxEntries 50 deletes
-                // ids up to 249. Gaps in ids leave fewer rows.
-                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries + 1), _conn);
+                // Keeps the newest MaxEntries - 1 ids, so the insert that follows leaves
+                // MaxEntries. Example: max 300 with MaxEntries 50 deletes ids up to 251. Gaps in
+                // ids leave fewer rows.
+                var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
                 cmd.ExecuteNonQuery();
             }
