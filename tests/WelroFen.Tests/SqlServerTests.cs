@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using SqlServerStandIn;
+using WelroFen.Targets;
+using Xunit;
+
+namespace WelroFen.Tests
+{
+    /// <summary>
+    /// SqlServerTarget and AzureTarget against the SQL Server stand-in of stubs/SqlServer, started
+    /// here on 127.0.0.1 and a free port.
+    /// </summary>
+    public class SqlServerTests : IDisposable
+    {
+        private readonly SqlServer _server = new SqlServer();
+
+        private string ConnectionString
+        {
+            get { return "Data Source=127.0.0.1," + _server.Port + ";Initial Catalog=welrofen;User ID=sa;Password=stand-in;Encrypt=false;Pooling=false"; }
+        }
+
+        public void Dispose()
+        {
+            _server.Dispose();
+        }
+
+        private static void LogTen(ConcreteLog log)
+        {
+            for (int i = 1; i <= 10; i++) log.Info("message " + i, "additional " + i);
+        }
+
+        private static void AssertNewestThree(List<Dictionary<string, object>> rows)
+        {
+            Assert.Equal(new object[] { "message 8", "message 9", "message 10" }, rows.Select(r => r["Message"]));
+            Dictionary<string, object> row = rows[2];
+            Assert.Equal("additional 10", row["Additional"]);
+            Assert.Equal("INFO", row["LogLevel"]);
+            Assert.Equal(Environment.MachineName, row["MachineName"]);
+            Assert.Equal(Environment.UserName, row["UserName"]);
+            Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().ProcessName, row["ProcessName"]);
+            Assert.Equal("SqlServerTests." + nameof(LogTen), row["CallingMethod"]);
+            Assert.Equal("0", row["LineNumber"]);
+        }
+
+        [Fact]
+        public void SqlServerTargetCreatesItsTableAndProcedureAndKeepsMaxEntries()
+        {
+            var log = TestLog.With(new SqlServerTarget { ConnectionString = ConnectionString, MaxEntries = 3 });
+            LogTen(log);
+            Assert.True(_server.Database.HasProcedure("spinsert_tblLog"));
+            List<Dictionary<string, object>> rows = _server.Database.Rows("tblLog");
+            AssertNewestThree(rows);
+            Assert.InRange((DateTime)rows[2]["LogDate"], DateTime.Now.AddMinutes(-1), DateTime.Now);
+
+            log.ClearLog();
+            Assert.Empty(_server.Database.Rows("tblLog"));
+        }
+
+        [Fact]
+        public void SqlServerTargetWritesDateTimeOffsets()
+        {
+            var log = TestLog.With(new SqlServerTarget { ConnectionString = ConnectionString, TableName = "AppLog", UseDateTimeOffset = true });
+            log.Warn("with offset");
+            var logged = (DateTimeOffset)_server.Database.Rows("AppLog").Single()["LogDate"];
+            Assert.InRange(logged, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now);
+            Assert.True(_server.Database.HasProcedure("spInsert_AppLog"));
+        }
+
+        [Fact]
+        public void AzureTargetCreatesASchemaQualifiedTableAndKeepsMaxEntries()
+        {
+            var log = TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog", MaxEntries = 3 });
+            LogTen(log);
+            AssertNewestThree(_server.Database.Rows("log.AppLog"));
+            log.ClearLog();
+            Assert.Empty(_server.Database.Rows("log.AppLog"));
+        }
+    }
+}
