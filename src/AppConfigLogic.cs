@@ -262,13 +262,15 @@ namespace WelroFen
                 newTarget = (BaseTarget)Activator.CreateInstance(type);
 
                 // Values are copied by matching property names. Properties that are missing on the
-                // target or null on the element are skipped.
+                // target, left out of the element or null on it are skipped, so the target keeps its own value.
                 foreach (PropertyInfo getInfo in element.GetType().GetProperties())
                 {
                     setInfo = newTarget.GetType().GetProperty(getInfo.Name);
+                    var attribute = (ConfigurationPropertyAttribute)Attribute.GetCustomAttribute(getInfo, typeof(ConfigurationPropertyAttribute));
                     try
                     {
-                        if (setInfo != null && getInfo.GetValue(element, null) != null)
+                        if (setInfo != null && getInfo.GetValue(element, null) != null
+                            && (attribute == null || element.ElementInformation.Properties[attribute.Name].ValueOrigin != PropertyValueOrigin.Default))
                         {
                             setInfo.SetValue(newTarget, getInfo.GetValue(element, null), null);
                         }

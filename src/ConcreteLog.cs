@@ -438,7 +438,7 @@ namespace WelroFen
                 if (fileTarget != null)
                 {
                     fileTarget.CloseConnection();
-                    parameters.Attachments.Add(fileTarget.LogFilePath);
+                    parameters.Attachments.Add(Common.Util.ReplaceFilePathTags(fileTarget.LogFilePath));
                     var helper = new EmailHelper();
                     helper.SendEmail(parameters);
                 }
@@ -471,7 +471,7 @@ namespace WelroFen
 
         public void EmailLogFile(EmailParameters parameters, BaseFileTarget fileTarget)
         {
-            parameters.Attachments.Add(fileTarget.LogFilePath);
+            parameters.Attachments.Add(Common.Util.ReplaceFilePathTags(fileTarget.LogFilePath));
             var helper = new EmailHelper();
             helper.SendEmail(parameters);
         }

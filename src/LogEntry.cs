@@ -14,6 +14,9 @@ namespace WelroFen
         public LogEntry()
         {
             LogDate = DateTime.Now;
+            // Texts that are not filled stay empty rather than null, since the database targets cannot bind a null.
+            MachineName = UserName = ProcessName = CurrentAppDomain = string.Empty;
+            AssemblyName = Namespace = ClassName = MethodName = FileName = LineNumber = string.Empty;
             if (Defaults.GetEnvironmentInfo) FillEnvironmentInfo();
             if (Defaults.GetCallingMethodDetails) FillCallingMethodDetails();
         }
@@ -61,11 +64,11 @@ namespace WelroFen
         public string LineNumber { get; set; }
 
         /// <summary>
-        /// The caller's class and method, for example "OrderForm.Save".
+        /// The caller's class and method, for example "OrderForm.Save"; empty without caller details.
         /// </summary>
         public string CallingMethod
         {
-            get { return MethodName == null ? null : ClassName + "." + MethodName; }
+            get { return string.IsNullOrEmpty(MethodName) ? string.Empty : ClassName + "." + MethodName; }
         }
 
         /// <summary>
@@ -108,11 +111,11 @@ namespace WelroFen
             if (type != null)
             {
                 AssemblyName = type.Assembly.GetName().Name;
-                Namespace = type.Namespace;
+                Namespace = type.Namespace ?? string.Empty;
                 ClassName = type.Name;
             }
             MethodName = method.Name;
-            FileName = frame.GetFileName();
+            FileName = frame.GetFileName() ?? string.Empty;
             LineNumber = frame.GetFileLineNumber().ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
     }

@@ -26,7 +26,8 @@ namespace WelroFen
                     {
                         Level = LoggingLevel.ERROR,
                         InternalFailure = true,
-                        Message = ObjectLogging.GetExceptionLines(ex, string.Empty)
+                        Message = ObjectLogging.GetExceptionLines(ex, string.Empty),
+                        AdditionalData = string.Empty
                     });
                 }
                 catch

@@ -114,7 +114,8 @@ namespace WelroFen.Targets
         {
             var command = new SqlCommand("SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_NAME=@TableName", _conn);
             command.CommandType = CommandType.Text;
-            command.Parameters.AddWithValue("@TableName", (object)tableName ?? DBNull.Value);
+            // TABLE_NAME holds the name without its schema, so "log.AppLog" is looked up as "AppLog".
+            command.Parameters.AddWithValue("@TableName", (object)tableName?.Substring(tableName.IndexOf('.') + 1).Trim('[', ']') ?? DBNull.Value);
             var adapter = new SqlDataAdapter(command);
             var dataSet = new DataSet();
             adapter.Fill(dataSet);

@@ -79,6 +79,8 @@ namespace WelroFen.Targets
 				_connectionString = value;
 				// Close the connection if it is open.
 				CloseConnection();
+				// The connection object is kept, so it takes the new string for its next open.
+				if ( Connection != null ) Connection.ConnectionString = value;
 				// Make sure to re-initialize next time a log statement comes in.
 				_setup = false;
 				_initialized = false;

@@ -60,14 +60,15 @@ namespace WelroFen.Targets
             var cmd = new OleDbCommand(sqlCmd, _conn) {CommandType = CommandType.Text};
 
             //Add parameters to the sql command
-            var p = cmd.Parameters.Add(ParameterCharacter + "Message", OleDbType.VarChar);
+            // OLE DB binds by position, so they follow the statement's column order.
+            var p = cmd.Parameters.Add(ParameterCharacter + "LogDate", OleDbType.DBTimeStamp);
+            p.Value = entry.LogDate;
+
+            p = cmd.Parameters.Add(ParameterCharacter + "Message", OleDbType.VarChar);
             p.Value = entry.Message;
 
             p = cmd.Parameters.Add(ParameterCharacter + "Additional", OleDbType.VarChar);
             p.Value = entry.AdditionalData;
-
-            p = cmd.Parameters.Add(ParameterCharacter + "LogDate", OleDbType.DBTimeStamp);
-            p.Value = entry.LogDate;
 
             // Decimal is used for the elapsed time, while the ODBC targets use Real.
             p = cmd.Parameters.Add(ParameterCharacter + "ElapsedMilliseconds", OleDbType.Decimal);
@@ -75,6 +76,9 @@ namespace WelroFen.Targets
 
             p = cmd.Parameters.Add(ParameterCharacter + "LogLevel", OleDbType.VarChar, 50);
             p.Value = entry.Level;
+
+            p = cmd.Parameters.Add(ParameterCharacter + "MachineName", OleDbType.VarChar, 100);
+            p.Value = entry.MachineName;
 
             p = cmd.Parameters.Add(ParameterCharacter + "UserName", OleDbType.VarChar, 100);
             p.Value = entry.UserName;
@@ -84,9 +88,6 @@ namespace WelroFen.Targets
 
             p = cmd.Parameters.Add(ParameterCharacter + "CallingMethod", OleDbType.VarChar, 255);
             p.Value = entry.CallingMethod;
-
-            p = cmd.Parameters.Add(ParameterCharacter + "MachineName", OleDbType.VarChar, 100);
-            p.Value = entry.MachineName;
 
             p = cmd.Parameters.Add(ParameterCharacter + "LineNumber", OleDbType.VarChar, 100);
             p.Value = entry.LineNumber;

@@ -121,10 +121,10 @@ namespace WelroFen.Targets
 			cmd.Parameters.Add("pAdditional", OleDbType.VarChar).Value = entry.AdditionalData;
 			cmd.Parameters.Add("pElapsedMilliseconds", OleDbType.Numeric).Value = entry.ElapsedMilliseconds;
 			cmd.Parameters.Add("pLogLevel", OleDbType.VarChar).Value = entry.Level;
+			cmd.Parameters.Add("pMachineName", OleDbType.VarChar).Value = entry.MachineName;
 			cmd.Parameters.Add("pUserName", OleDbType.VarChar).Value = entry.UserName;
 			cmd.Parameters.Add("pProcessName", OleDbType.VarChar).Value = entry.ProcessName;
 			cmd.Parameters.Add("pCallingMethod", OleDbType.VarChar).Value = entry.CallingMethod;
-			cmd.Parameters.Add("pMachineName", OleDbType.VarChar).Value = entry.MachineName;
 			cmd.Parameters.Add("pLineNumber", OleDbType.VarChar).Value = entry.LineNumber;
 			cmd.Parameters.Add("pMaxEntries", OleDbType.Numeric).Value = MaxEntries;
 			cmd.ExecuteNonQuery();

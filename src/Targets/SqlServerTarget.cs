@@ -240,10 +240,10 @@ namespace WelroFen.Targets
         {
             // Dropping first lets the procedure be rebuilt to match the current UseDateTimeOffset
             // setting.
-            string sqlDrop = @"IF EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'spInsert_" + tableName + @"') AND type in (N'P', N'PC')) 
+            string sqlDrop = @"IF EXISTS (SELECT * FROM sys.objects WHERE object_id = OBJECT_ID(N'" + storedProcedureName + @"') AND type in (N'P', N'PC')) 
 ";
-            sqlDrop += "	DROP PROCEDURE spInsert_" + tableName;
-            string sql = "CREATE PROCEDURE spInsert_" + tableName + "\r\n";
+            sqlDrop += "	DROP PROCEDURE " + storedProcedureName;
+            string sql = "CREATE PROCEDURE " + storedProcedureName + "\r\n";
             if (UseDateTimeOffset)
                 sql += "	@LogDate datetimeoffset,\r\n";
             else

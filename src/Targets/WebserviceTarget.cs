@@ -175,7 +175,7 @@ namespace WelroFen.Targets
                     string logValueName, currentLogValue;
 
                     // Keys added without a value are skipped, so no element is written for them.
-                    if (Parameters.GetValues(i).Length > 0)
+                    if (Parameters.GetValues(i) != null)
                     {
                         logValueName = Parameters.GetValues(i)[0];
                         currentLogValue = logValueName;
@@ -259,8 +259,8 @@ namespace WelroFen.Targets
                         else if (logValueName.CompareTo("${binarydata}") == 0)
                         {
                             // Binary data is decoded as text in CurrentEncoding, not sent as
-                            // base64.
-                            currentLogValue = CurrentEncoding.GetString(entry.BinaryData);
+                            // base64; an entry without an attachment sends an empty element.
+                            currentLogValue = entry.BinaryData == null ? string.Empty : CurrentEncoding.GetString(entry.BinaryData);
                         }
 
                         //<param1 /> <param2 /> ... 

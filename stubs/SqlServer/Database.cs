@@ -1,5 +1,6 @@
 // Part of the SQL Server stand-in (see SqlServer.cs): the tables and procedures it keeps in memory,
-// built from the statements SqlServerTarget and AzureTarget send. Anything else gets a plain DONE.
+// built from the statements SqlServerTarget and AzureTarget send. What SQL Server would refuse gets
+// an ERROR token; anything else gets a plain DONE.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +12,8 @@ namespace SqlServerStandIn
     public sealed class Table
     {
         internal int NextId = 1;
+
+        internal readonly HashSet<string> Columns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public List<Dictionary<string, object>> Rows { get; } = new List<Dictionary<string, object>>();
     }
@@ -29,6 +32,7 @@ namespace SqlServerStandIn
         private static readonly Regex Truncate = new Regex(@"^\s*truncate\s+table\s+(?<name>\S+)", Options);
         private static readonly Regex Default = new Regex(@"(?<name>@\w+)\s+\w+(?:\s*\([^)]*\))?\s*=\s*(?<value>-?\d+)", Options);
         private static readonly Regex Term = new Regex(@"[-+]|\d+|@\w+", Options);
+        private static readonly Regex Column = new Regex(@"\[(?<name>\w+)\]\s*\[\w+\]", Options);
 
         private readonly Dictionary<string, string[]> _procedures = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
 
@@ -55,36 +59,45 @@ namespace SqlServerStandIn
         {
             lock (Tables)
             {
-                Match match;
-                if ((match = TableExists.Match(sql)).Success)
+                try
                 {
-                    string name = (string)Value(match.Groups["value"].Value, parameters);
-                    bool exists = Tables.Keys.Any(key => string.Equals(key.Substring(key.LastIndexOf('.') + 1), name, StringComparison.OrdinalIgnoreCase));
-                    return SingleColumn("", exists ? new object[] { 1 } : new object[0], doneToken);
+                    Match match;
+                    if ((match = TableExists.Match(sql)).Success)
+                    {
+                        string name = (string)Value(match.Groups["value"].Value, parameters);
+                        bool exists = Tables.Keys.Any(key => string.Equals(key.Substring(key.LastIndexOf('.') + 1), name, StringComparison.OrdinalIgnoreCase));
+                        return SingleColumn("", exists ? new object[] { 1 } : new object[0], doneToken);
+                    }
+                    if ((match = ProcedureExists.Match(sql)).Success)
+                    {
+                        string name = (string)Value(match.Groups["value"].Value, parameters);
+                        return SingleColumn("name", _procedures.ContainsKey(name) ? new object[] { name } : new object[0], doneToken);
+                    }
+                    if ((match = CreateTable.Match(sql)).Success)
+                    {
+                        string key = Key(match.Groups["name"].Value);
+                        if (Tables.ContainsKey(key)) throw new ServerError(2714, 6, "There is already an object named '" + key.Substring(key.LastIndexOf('.') + 1) + "' in the database.");
+                        Tables[key] = new Table();
+                        foreach (Match column in Column.Matches(sql, match.Length)) Tables[key].Columns.Add(column.Groups["name"].Value);
+                    }
+                    else if ((match = DropProcedure.Match(sql)).Success)
+                    {
+                        _procedures.Remove(match.Groups["name"].Value);
+                    }
+                    else if ((match = CreateProcedure.Match(sql)).Success)
+                    {
+                        _procedures[match.Groups["name"].Value] = new[] { match.Groups["declarations"].Value, match.Groups["body"].Value };
+                    }
+                    else
+                    {
+                        return Done(RunStatements(sql, parameters), doneToken);
+                    }
+                    return Done(0, doneToken);
                 }
-                if ((match = ProcedureExists.Match(sql)).Success)
+                catch (ServerError error)
                 {
-                    string name = (string)Value(match.Groups["value"].Value, parameters);
-                    return SingleColumn("name", _procedures.ContainsKey(name) ? new object[] { name } : new object[0], doneToken);
+                    return error.Reply(doneToken);
                 }
-                if ((match = CreateTable.Match(sql)).Success)
-                {
-                    string key = Key(match.Groups["name"].Value);
-                    if (!Tables.ContainsKey(key)) Tables[key] = new Table();
-                }
-                else if ((match = DropProcedure.Match(sql)).Success)
-                {
-                    _procedures.Remove(match.Groups["name"].Value);
-                }
-                else if ((match = CreateProcedure.Match(sql)).Success)
-                {
-                    _procedures[match.Groups["name"].Value] = new[] { match.Groups["declarations"].Value, match.Groups["body"].Value };
-                }
-                else
-                {
-                    return Done(RunStatements(sql, parameters), doneToken);
-                }
-                return Done(0, doneToken);
             }
         }
 
@@ -97,12 +110,19 @@ namespace SqlServerStandIn
             lock (Tables)
             {
                 string[] definition;
-                if (!_procedures.TryGetValue(procedure, out definition)) return Done(0, 0xFF);
+                if (!_procedures.TryGetValue(procedure, out definition)) return new ServerError(2812, 62, "Could not find stored procedure '" + procedure + "'.").Reply(0xFF);
                 foreach (Match declared in Default.Matches(definition[0]))
                 {
                     if (!parameters.ContainsKey(declared.Groups["name"].Value)) parameters[declared.Groups["name"].Value] = int.Parse(declared.Groups["value"].Value);
                 }
-                return Done(RunStatements(definition[1], parameters), 0xFF);
+                try
+                {
+                    return Done(RunStatements(definition[1], parameters), 0xFF);
+                }
+                catch (ServerError error)
+                {
+                    return error.Reply(0xFF);
+                }
             }
         }
 
@@ -114,7 +134,7 @@ namespace SqlServerStandIn
                 Match match;
                 if ((match = Delete.Match(statement)).Success)
                 {
-                    Table table = Tables[Key(match.Groups["name"].Value)];
+                    Table table = Find(match.Groups["name"].Value);
                     string condition = match.Groups["condition"].Value;
                     if (table.Rows.Count == 0 || (condition.Length > 0 && Evaluate(condition.Split('>')[0], parameters) <= Evaluate(condition.Split('>')[1], parameters))) continue;
                     long last = table.Rows.Max(row => Convert.ToInt64(row["LogID"])) + Evaluate(match.Groups["expression"].Value, parameters);
@@ -122,22 +142,34 @@ namespace SqlServerStandIn
                 }
                 else if ((match = Insert.Match(statement)).Success)
                 {
-                    Table table = Tables[Key(match.Groups["name"].Value)];
+                    Table table = Find(match.Groups["name"].Value);
                     var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) { { "LogID", table.NextId++ } };
                     string[] columns = match.Groups["columns"].Value.Split(',');
                     string[] values = match.Groups["values"].Value.Split(',');
-                    for (int i = 0; i < columns.Length; i++) row[columns[i].Trim().Trim('[', ']')] = Value(values[i].Trim(), parameters);
+                    for (int i = 0; i < columns.Length; i++)
+                    {
+                        string column = columns[i].Trim().Trim('[', ']');
+                        if (!table.Columns.Contains(column)) throw new ServerError(207, 1, "Invalid column name '" + column + "'.");
+                        row[column] = Value(values[i].Trim(), parameters);
+                    }
                     table.Rows.Add(row);
                     rows++;
                 }
                 else if ((match = Truncate.Match(statement)).Success)
                 {
-                    Table table = Tables[Key(match.Groups["name"].Value)];
+                    Table table = Find(match.Groups["name"].Value);
                     table.Rows.Clear();
                     table.NextId = 1;
                 }
             }
             return rows;
+        }
+
+        private Table Find(string name)
+        {
+            Table table;
+            if (!Tables.TryGetValue(Key(name), out table)) throw new ServerError(208, 1, "Invalid object name '" + name + "'.");
+            return table;
         }
 
         private static string Key(string name)
@@ -195,6 +227,29 @@ namespace SqlServerStandIn
                 }
             }
             return reply.Bytes(SqlServer.Done(0x0010 | (doneToken == 0xFF ? 0x0001 : 0), 0xC1, values.Length, doneToken)).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// An error that SQL Server would answer (class 16), sent as an ERROR token and a DONE marked
+    /// error, so that the client throws SqlException.
+    /// </summary>
+    internal sealed class ServerError : Exception
+    {
+        private readonly int _number;
+        private readonly byte _state;
+
+        public ServerError(int number, byte state, string message) : base(message)
+        {
+            _number = number;
+            _state = state;
+        }
+
+        public byte[] Reply(byte doneToken)
+        {
+            byte[] error = new Writer().Int32(_number).Byte(_state).Byte(16).UInt16(Message.Length).Bytes(Encoding.Unicode.GetBytes(Message))
+                .BVarChar("").BVarChar("").Int32(1).ToArray();
+            return new Writer().Byte(0xAA).UInt16(error.Length).Bytes(error).Bytes(SqlServer.Done(0x0002 | (doneToken == 0xFF ? 0x0001 : 0), 0, 0, doneToken)).ToArray();
         }
     }
 }

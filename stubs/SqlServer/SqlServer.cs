@@ -61,6 +61,10 @@ namespace SqlServerStandIn
             catch (ObjectDisposedException)
             {
             }
+            catch (InvalidOperationException)
+            {
+                // Dispose stopped the listener between two accepts.
+            }
         }
 
         private void Serve(TcpClient client)

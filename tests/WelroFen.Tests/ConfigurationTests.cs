@@ -145,5 +145,20 @@ namespace WelroFen.Tests
             log.LoadConfigurationFromAppConfig(path);
             AssertConfigured(log);
         }
+
+        [Fact]
+        public void AttributesLeftOutOfATargetElementKeepTheTargetsOwnValues()
+        {
+            string path = Path.Combine(_folder, "app.config");
+            string logFile = Path.Combine(_folder, "bare.txt");
+            File.WriteAllText(path, AppConfigXml.Substring(0, AppConfigXml.IndexOf("  <Default>"))
+                + "  <LoggingTargets>\n    <Target name=\"FileTarget\" logFilePath=\"" + logFile + "\" />\n  </LoggingTargets>\n</configuration>");
+            var log = new ConcreteLog();
+            log.LoadConfigurationFromAppConfig(path);
+            log.Info("hello");
+            ((FileTarget)log.Config.Targets.Single()).CloseConnection();
+            Assert.Contains("] hello, Last Milliseconds: ", File.ReadAllText(logFile));
+            log.SaveConfigurationToAppConfigOrWebConfig(path);
+        }
     }
 }

@@ -355,8 +355,8 @@ namespace WelroFen.Tests
             log.Config.GetEnvironmentInfo = false;
             log.Info("bare");
             Assert.Equal(nameof(SkipFramesMovesTheCallerOutwardsAndTheSwitchesTurnDetailsOff), table.DataTable.Rows[0]["MethodName"]);
-            Assert.Equal(DBNull.Value, table.DataTable.Rows[1]["MethodName"]);
-            Assert.Equal(DBNull.Value, table.DataTable.Rows[1]["MachineName"]);
+            Assert.Equal("", table.DataTable.Rows[1]["MethodName"]);
+            Assert.Equal("", table.DataTable.Rows[1]["MachineName"]);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

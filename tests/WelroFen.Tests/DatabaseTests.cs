@@ -131,6 +131,21 @@ namespace WelroFen.Tests
         }
 
         [Fact]
+        public void InternalFailuresAndEntriesWithoutDetailsLandInTheTable()
+        {
+            string connectionString = SqLiteWithTable();
+            var failing = new OdbcTarget { ConnectionString = connectionString, TableName = "tblMissing" };
+            var log = TestLog.With(failing, new SqLiteTarget { ConnectionString = connectionString, AutoCreateTable = false });
+            log.Warn("warned");
+            log.Config.GetCallingMethodDetails = false;
+            log.Config.GetEnvironmentInfo = false;
+            log.Info("bare");
+            var rows = Rows(connectionString, "select * from tblLog order by LogID");
+            Assert.Equal(new[] { "ERROR", "WARN", "ERROR", "INFO" }, rows.Select(r => r["LogLevel"]));
+            Assert.Equal(new[] { "bare", "", "" }, new[] { "Message", "MachineName", "CallingMethod" }.Select(column => rows[3][column]));
+        }
+
+        [Fact]
         public void ADatabaseTargetNeedsAConnectionAndATableName()
         {
             var log = TestLog.With(new OdbcTarget());

@@ -135,6 +135,40 @@ namespace WelroFen.Tests
         }
 
         [Fact]
+        public void EmailLogFileAttachesTheExpandedFileOfATaggedPath()
+        {
+            string name = "welrofen-" + Guid.NewGuid().ToString("N") + ".txt";
+            string local = Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)).FullName;
+            var target = new FileTarget(Path.Combine("%LocalApplicationData%", name)) { MessageFormat = "%Message%%NewLine%" };
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                Task<List<MimeMessage>> received = ReceiveMails(listener, 2);
+                var log = TestLog.With(target);
+                log.Info("tagged");
+                EmailParameters parameters = Parameters();
+                parameters.SmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                log.EmailLogFile(parameters);
+                parameters.Attachments.Clear();
+                log.EmailLogFile(parameters, target);
+
+                Assert.True(received.Wait(10000));
+                foreach (MimeMessage mail in received.Result)
+                {
+                    var content = new MemoryStream();
+                    mail.Attachments.OfType<MimePart>().Single().Content.DecodeTo(content);
+                    Assert.Equal("tagged" + Environment.NewLine, Encoding.UTF8.GetString(content.ToArray()));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+                File.Delete(Path.Combine(local, name));
+            }
+        }
+
+        [Fact]
         public void EmailHelperRefusesIncompleteParametersAndMissingFilesBeforeSending()
         {
             FileTarget file = FileTarget("app.txt");

@@ -282,5 +282,44 @@ namespace WelroFen.Tests
                 listener.Close();
             }
         }
+
+        /// <summary>
+        /// Sends one entry through a SOAP 1.1 WebserviceTarget with a message parameter and the
+        /// given ones, and returns the method element that the listener received.
+        /// </summary>
+        private static XElement CallWebservice(Action<NameValueCollection> addParameters)
+        {
+            string url;
+            HttpListener listener = StartHttpListener(out url);
+            try
+            {
+                var target = new WebserviceTarget { Url = url, IsSoap11Request = true, WebMethodName = "WriteLog", Namespace = "http://example.org/logging" };
+                target.Parameters.Add("text", "${message}");
+                addParameters(target.Parameters);
+                Task<Request> served = ServeOnce(listener, "<ok/>");
+                TestLog.With(target).Info("no attachment");
+                Assert.True(served.Wait(5000), ReceiveTimeoutMessage);
+                XNamespace envelope = "http://schemas.xmlsoap.org/soap/envelope/";
+                return XDocument.Parse(served.Result.Body.TrimStart('\uFEFF')).Root.Element(envelope + "Body").Elements().Single();
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void WebserviceTargetSendsAnEmptyBinaryDataForAnEntryWithoutAnAttachment()
+        {
+            XElement method = CallWebservice(parameters => parameters.Add("binarydata", "${binarydata}"));
+            Assert.Equal(new[] { "no attachment", "" }, method.Elements().Select(element => element.Value));
+        }
+
+        [Fact]
+        public void WebserviceTargetLeavesOutAParameterAddedWithoutAValue()
+        {
+            XElement method = CallWebservice(parameters => parameters.Add("note", null));
+            Assert.Equal(new[] { "text" }, method.Elements().Select(element => element.Name.LocalName));
+        }
     }
 }

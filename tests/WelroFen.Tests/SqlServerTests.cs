@@ -18,7 +18,12 @@ namespace WelroFen.Tests
 
         private string ConnectionString
         {
-            get { return "Data Source=127.0.0.1," + _server.Port + ";Initial Catalog=welrofen;User ID=sa;Password=stand-in;Encrypt=false;Pooling=false"; }
+            get { return ConnectionStringTo(_server); }
+        }
+
+        private static string ConnectionStringTo(SqlServer server)
+        {
+            return "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=welrofen;User ID=sa;Password=stand-in;Encrypt=false;Pooling=false";
         }
 
         public void Dispose()
@@ -76,6 +81,51 @@ namespace WelroFen.Tests
             AssertNewestThree(_server.Database.Rows("log.AppLog"));
             log.ClearLog();
             Assert.Empty(_server.Database.Rows("log.AppLog"));
+        }
+
+        [Fact]
+        public void ANewConnectionStringIsTheOneTheNextEntryOpens()
+        {
+            using (var second = new SqlServer())
+            {
+                var target = new SqlServerTarget { ConnectionString = ConnectionString };
+                var log = TestLog.With(target);
+                log.Info("first");
+                target.ConnectionString = ConnectionStringTo(second);
+                log.Info("second");
+                Assert.Equal("first", _server.Database.Rows("tblLog").Single()["Message"]);
+                Assert.Equal("second", second.Database.Rows("tblLog").Single()["Message"]);
+            }
+        }
+
+        [Fact]
+        public void SqlServerTargetCreatesAndCallsTheProcedureItIsGiven()
+        {
+            var log = TestLog.With(new SqlServerTarget { ConnectionString = ConnectionString, StoredProcedureName = "usp_WriteLog" });
+            log.Info("custom");
+            Assert.True(_server.Database.HasProcedure("usp_WriteLog"));
+            Assert.Equal("custom", _server.Database.Rows("tblLog").Single()["Message"]);
+        }
+
+        [Fact]
+        public void AzureTargetFindsItsSchemaQualifiedTableOnTheNextRun()
+        {
+            TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog" }).Info("first run");
+            var log = TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog" });
+            log.Config.IsFailSafeLoggingEnabled = false;
+            log.Info("second run");
+            Assert.Equal(2, _server.Database.Rows("log.AppLog").Count);
+        }
+
+        [Fact]
+        public void TheTargetGetsTheErrorsThatSqlServerAnswers()
+        {
+            var target = new SqlServerTarget { ConnectionString = ConnectionString, AutoCreateTable = false };
+            var log = TestLog.With(target);
+            log.Config.IsFailSafeLoggingEnabled = false;
+            Assert.Contains("Invalid object name", Assert.Throws<SqlException>(() => log.Info("no table")).Message);
+            target.CreateTable("tblLog");
+            Assert.Contains("There is already an object named 'tblLog'", Assert.Throws<SqlException>(() => target.CreateTable("tblLog")).Message);
         }
     }
 }
