@@ -109,14 +109,14 @@ namespace SqlServerStandIn
         {
             lock (Tables)
             {
-                string[] definition;
-                if (!_procedures.TryGetValue(procedure, out definition)) return new ServerError(2812, 62, "Could not find stored procedure '" + procedure + "'.").Reply(0xFF);
-                foreach (Match declared in Default.Matches(definition[0]))
-                {
-                    if (!parameters.ContainsKey(declared.Groups["name"].Value)) parameters[declared.Groups["name"].Value] = int.Parse(declared.Groups["value"].Value);
-                }
                 try
                 {
+                    string[] definition;
+                    if (!_procedures.TryGetValue(procedure, out definition)) throw new ServerError(2812, 62, "Could not find stored procedure '" + procedure + "'.");
+                    foreach (Match declared in Default.Matches(definition[0]))
+                    {
+                        if (!parameters.ContainsKey(declared.Groups["name"].Value)) parameters[declared.Groups["name"].Value] = int.Parse(declared.Groups["value"].Value);
+                    }
                     return Done(RunStatements(definition[1], parameters), 0xFF);
                 }
                 catch (ServerError error)

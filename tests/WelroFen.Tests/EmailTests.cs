@@ -100,6 +100,13 @@ namespace WelroFen.Tests
             });
         }
 
+        private static string Text(MimePart attachment)
+        {
+            var content = new MemoryStream();
+            attachment.Content.DecodeTo(content);
+            return Encoding.UTF8.GetString(content.ToArray());
+        }
+
         [Fact]
         public void EmailLogFileAttachesTheFileOfEachFileTarget()
         {
@@ -123,9 +130,7 @@ namespace WelroFen.Tests
                 Assert.Equal("attached", mail.TextBody.TrimStart('\uFEFF'));
                 MimePart attachment = mail.Attachments.OfType<MimePart>().Single();
                 Assert.Equal("first.txt", attachment.FileName);
-                var content = new MemoryStream();
-                attachment.Content.DecodeTo(content);
-                Assert.Equal("entry" + Environment.NewLine, Encoding.UTF8.GetString(content.ToArray()));
+                Assert.Equal("entry" + Environment.NewLine, Text(attachment));
                 Assert.Equal(new[] { "second.txt" }, received.Result[1].Attachments.OfType<MimePart>().Select(a => a.FileName));
             }
             finally
@@ -156,9 +161,7 @@ namespace WelroFen.Tests
                 Assert.True(received.Wait(10000));
                 foreach (MimeMessage mail in received.Result)
                 {
-                    var content = new MemoryStream();
-                    mail.Attachments.OfType<MimePart>().Single().Content.DecodeTo(content);
-                    Assert.Equal("tagged" + Environment.NewLine, Encoding.UTF8.GetString(content.ToArray()));
+                    Assert.Equal("tagged" + Environment.NewLine, Text(mail.Attachments.OfType<MimePart>().Single()));
                 }
             }
             finally
