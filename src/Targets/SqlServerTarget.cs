@@ -153,11 +153,11 @@ namespace WelroFen.Targets
         /// <returns></returns>
         public bool TableExists(string tableName)
         {
-            // Compares the bare name against every schema. A null name is sent as DBNull and
-            // matches no row.
+            // TABLE_NAME holds the name without its schema, so "log.AppLog" is looked up as
+            // "AppLog" in every schema. A null name is sent as DBNull and matches no row.
             SqlCommand cmd = new SqlCommand("SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_NAME=@tableName", conn);
             cmd.CommandType = CommandType.Text;
-            cmd.Parameters.Add("@tableName", SqlDbType.NVarChar, 128).Value = (object)tableName ?? DBNull.Value;
+            cmd.Parameters.Add("@tableName", SqlDbType.NVarChar, 128).Value = (object)tableName?.Substring(tableName.IndexOf('.') + 1).Trim('[', ']') ?? DBNull.Value;
             SqlDataAdapter adapter = new SqlDataAdapter(cmd);
             DataSet ds = new DataSet();
             adapter.Fill(ds);

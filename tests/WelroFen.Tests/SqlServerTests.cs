@@ -108,13 +108,22 @@ namespace WelroFen.Tests
         }
 
         [Fact]
-        public void AzureTargetFindsItsSchemaQualifiedTableOnTheNextRun()
+        public void SchemaQualifiedTablesAreFoundOnTheNextRun()
         {
-            TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog" }).Info("first run");
-            var log = TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog" });
-            log.Config.IsFailSafeLoggingEnabled = false;
-            log.Info("second run");
+            Func<BaseTarget>[] starts =
+            {
+                () => new AzureTarget { ConnectionString = ConnectionString, TableName = "log.AppLog" },
+                () => new SqlServerTarget { ConnectionString = ConnectionString, TableName = "log.SqlLog", StoredProcedureName = "log.spInsert_SqlLog" }
+            };
+            foreach (Func<BaseTarget> start in starts)
+            {
+                TestLog.With(start()).Info("first run");
+                var log = TestLog.With(start());
+                log.Config.IsFailSafeLoggingEnabled = false;
+                log.Info("second run");
+            }
             Assert.Equal(2, _server.Database.Rows("log.AppLog").Count);
+            Assert.Equal(2, _server.Database.Rows("log.SqlLog").Count);
         }
 
         [Fact]
