@@ -61,11 +61,15 @@ namespace WelroFen.Targets
         /// </summary>
         public void CloseConnection()
         {
-            if (_chainsaw != null)
+            // Takes the lock of LogMessage, so a send never meets a helper being cleared.
+            lock (this)
             {
-                _chainsaw.Close();
-                // Clearing the helper lets the next message create a fresh one.
-                _chainsaw = null;
+                if (_chainsaw != null)
+                {
+                    _chainsaw.Close();
+                    // Clearing the helper lets the next message create a fresh one.
+                    _chainsaw = null;
+                }
             }
         }
 

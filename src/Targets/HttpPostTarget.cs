@@ -62,10 +62,13 @@ namespace WelroFen.Targets
             os.Write(buffer, 0, buffer.Length);
             os.Close();
 
-            //Return the response
-            var response = (HttpWebResponse)req.GetResponse();
-            LastResponse = new StreamReader(response.GetResponseStream()).ReadToEnd();
-            LastStatusCode = response.StatusCode.ToString();
+            //Return the response; disposing it gives its connection back.
+            using (var response = (HttpWebResponse)req.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                LastResponse = reader.ReadToEnd();
+                LastStatusCode = response.StatusCode.ToString();
+            }
             return true;
         }
     }

@@ -124,8 +124,8 @@ namespace WelroFen.Targets
         {
             base.ClearLog();
             // Purge removes every message in the queue, including ones other senders put there.
-            var mq = new MessageQueue(Queue);
-            mq.Purge();
+            using (var mq = new MessageQueue(Queue))
+                mq.Purge();
         }
     }
 }

@@ -70,11 +70,11 @@ namespace WelroFen.Targets
 		/// <returns>True if successful, false if not</returns>
 		public override bool LogMessage(LogEntry entry)
 		{
-			OpenConnection();
 			lock (this)
 			{
-				// The lock serialises sends on the shared socket; OpenConnection runs outside it,
-				// so two first calls can race to create the socket.
+				// The lock serialises opening and sending on the shared socket, and CloseConnection
+				// takes it too.
+				OpenConnection();
 				_socket.SendTo(_encoding.GetBytes(FormatMessage(entry)), _endpoint);
 			}
 			return true;
@@ -89,10 +89,13 @@ namespace WelroFen.Targets
 		/// </summary>
 		public void CloseConnection()
 		{
-			if (_socket != null)
+			lock (this)
 			{
-				_socket.Close();
-				_socket = null;
+				if (_socket != null)
+				{
+					_socket.Close();
+					_socket = null;
+				}
 			}
 		}
 

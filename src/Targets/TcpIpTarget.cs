@@ -71,11 +71,11 @@ namespace WelroFen.Targets
 
         public void CloseConnection()
         {
-            if (_server != null && _server.Connected)
+            if (_server != null)
             {
                 _server.Close();
             }
-            // Cleared even when already disconnected, so the next message opens a fresh socket.
+            // Closed and cleared even when already disconnected, so the next message opens a fresh socket.
             _server = null;
         }
 
@@ -90,6 +90,9 @@ namespace WelroFen.Targets
                 // below is IPv4 only.
                 System.Net.IPEndPoint ipep = 
                     new System.Net.IPEndPoint(System.Net.IPAddress.Parse(CurrentIpAddress), Port);
+
+                // A socket that dropped or failed to connect is closed before it is replaced.
+                if (_server != null) _server.Close();
 
                 _server = new Socket(AddressFamily.InterNetwork, 
                     SocketType.Stream, ProtocolType.Tcp);

@@ -91,14 +91,15 @@ namespace WelroFen.Targets
         {
             if (_sender == null)
             {
-                _sender = new UdpClient();
                 // CurrentIpAddress and Port are read only when no end point was assigned, and only
                 // on the first open. Changing them later has no effect until CloseConnection runs
-                // and no end point is stored.
+                // and no end point is stored. The client is made once the end point is, so a
+                // missing or invalid address leaves no unconnected client behind.
                 if (_currentEndPoint == null)
                 {
                     _currentEndPoint = new IPEndPoint(IPAddress.Parse(CurrentIpAddress), Port);
                 }
+                _sender = new UdpClient();
 
                 // Connect fixes the default destination, so Send can be called without an address.
                 _sender.Connect(_currentEndPoint);

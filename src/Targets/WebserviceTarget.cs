@@ -196,13 +196,12 @@ namespace WelroFen.Targets
                         }
                         else if (logValueName.CompareTo("${logdate}") == 0)
                         {
-                            // Dates and numbers are formatted with the current culture, so the
-                            // service receives culture-dependent text.
-                            currentLogValue = entry.LogDate.ToString();
+                            // Dates and numbers go in their XML schema form, whatever the culture.
+                            currentLogValue = XmlConvert.ToString(entry.LogDate, XmlDateTimeSerializationMode.RoundtripKind);
                         }
                         else if (logValueName.CompareTo("${lastlogtime}") == 0)
                         {
-                            currentLogValue = entry.LastLogTime.ToString();
+                            currentLogValue = XmlConvert.ToString(entry.LastLogTime, XmlDateTimeSerializationMode.RoundtripKind);
                         }
                         else if (logValueName.CompareTo("${username}") == 0)
                         {
@@ -242,11 +241,11 @@ namespace WelroFen.Targets
                         }
                         else if (logValueName.CompareTo("${elapsedmilliseconds}") == 0)
                         {
-                            currentLogValue = entry.ElapsedMilliseconds.ToString();
+                            currentLogValue = XmlConvert.ToString(entry.ElapsedMilliseconds);
                         }
                         else if (logValueName.CompareTo("${elapsedseconds}") == 0)
                         {
-                            currentLogValue = entry.ElapsedSeconds.ToString();
+                            currentLogValue = XmlConvert.ToString(entry.ElapsedSeconds);
                         }
                         else if (logValueName.CompareTo("${callingmethod}") == 0)
                         {
@@ -292,9 +291,8 @@ namespace WelroFen.Targets
 
             if (soapMessage != null && soapMessage.Length > 0)
             {
-                Stream stm = request.GetRequestStream();
-                stm.Write(soapMessage, 0, soapMessage.Length);
-                stm.Close();
+                using (Stream stm = request.GetRequestStream())
+                    stm.Write(soapMessage, 0, soapMessage.Length);
             }
 
             // An HTTP error status makes GetResponse throw WebException, so reaching the return

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using System.Xml;
 using System.Xml.Linq;
 using WelroFen.Targets;
 using Xunit;
@@ -313,6 +315,23 @@ namespace WelroFen.Tests
         {
             XElement method = CallWebservice(parameters => parameters.Add("binarydata", "${binarydata}"));
             Assert.Equal(new[] { "no attachment", "" }, method.Elements().Select(element => element.Value));
+        }
+
+        [Fact]
+        public void WebserviceTargetSendsDatesInTheirSchemaFormInAnyCulture()
+        {
+            CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                XElement method = CallWebservice(parameters => parameters.Add("date", "${logdate}"));
+                string date = method.Elements().Last().Value;
+                Assert.True((DateTime.Now - XmlConvert.ToDateTime(date, XmlDateTimeSerializationMode.RoundtripKind)).TotalMinutes < 1, date);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
