@@ -347,26 +347,30 @@ namespace WelroFen
             };
             string message = string.Format("==BEGIN {0} ({1})", methodName, className);
             Debug(message);
-            _methodStack.Push(stack);
+            lock (Locker) _methodStack.Push(stack);
         }
 
         public void PopMethod(string className, string methodName)
         {
             ClearStackWhenThereIsInactivity();
             // Pops until the matching frame is found, discarding unmatched inner frames. If
-            // nothing matches, the stack ends up empty and no END line is written.
-            while (_methodStack.Count > 0)
+            // nothing matches, the stack ends up empty and no END line is written. The stack is
+            // shared by the threads that log here, so it is only touched under the lock.
+            lock (Locker)
             {
-                var stack = _methodStack.Pop();
-                if (stack.ClassName == className && stack.MethodName == methodName)
+                while (_methodStack.Count > 0)
                 {
-                    // Example: pushed at 10:00:00.000 and popped at 10:00:01.250 gives Elapsed
-                    // Milliseconds: 1250.
-                    var span = DateTime.Now - stack.PushTime;
-                    string message = string.Format("==END {0} ({1}), Elapsed Milliseconds: {2}",
-                        methodName, className, span.TotalMilliseconds);
-                    Debug(message);
-                    return;
+                    var stack = _methodStack.Pop();
+                    if (stack.ClassName == className && stack.MethodName == methodName)
+                    {
+                        // Example: pushed at 10:00:00.000 and popped at 10:00:01.250 gives Elapsed
+                        // Milliseconds: 1250.
+                        var span = DateTime.Now - stack.PushTime;
+                        string message = string.Format("==END {0} ({1}), Elapsed Milliseconds: {2}",
+                            methodName, className, span.TotalMilliseconds);
+                        Debug(message);
+                        return;
+                    }
                 }
             }
         }
@@ -520,15 +524,18 @@ namespace WelroFen
 
         private void ClearStackWhenThereIsInactivity()
         {
-            if (_methodStack.Count > 0)
+            lock (Locker)
             {
-                var stack = _methodStack.Peek();
-                // StackInactivityTimeout is in seconds. A frame older than that is treated as
-                // abandoned, for example after an exception skipped PopMethod, and the whole stack
-                // is dropped.
-                if (DateTime.Now.Subtract(stack.PushTime).TotalSeconds > Config.StackInactivityTimeout)
+                if (_methodStack.Count > 0)
                 {
-                    _methodStack.Clear();
+                    var stack = _methodStack.Peek();
+                    // StackInactivityTimeout is in seconds. A frame older than that is treated as
+                    // abandoned, for example after an exception skipped PopMethod, and the whole
+                    // stack is dropped.
+                    if (DateTime.Now.Subtract(stack.PushTime).TotalSeconds > Config.StackInactivityTimeout)
+                    {
+                        _methodStack.Clear();
+                    }
                 }
             }
         }
@@ -604,8 +611,8 @@ namespace WelroFen
                 if (!string.IsNullOrEmpty(target.NamespaceFilter) && OneFilter(target.NamespaceFilter, entry.Namespace)) return true;
                 if (!string.IsNullOrEmpty(target.ClassNameFilter) && OneFilter(target.ClassNameFilter, entry.ClassName)) return true;
                 if (!string.IsNullOrEmpty(target.MethodNameFilter) && OneFilter(target.MethodNameFilter, entry.MethodName)) return true;
-                // ThreadNameFilter is matched against the process name.
-                if (!string.IsNullOrEmpty(target.ThreadNameFilter) && OneFilter(target.ThreadNameFilter, entry.ProcessName)) return true;
+                // ThreadNameFilter is matched against the name of the logging thread; an unnamed one is "".
+                if (!string.IsNullOrEmpty(target.ThreadNameFilter) && OneFilter(target.ThreadNameFilter, Thread.CurrentThread.Name ?? string.Empty)) return true;
                 if (!string.IsNullOrEmpty(target.UserNameFilter) && OneFilter(target.UserNameFilter, entry.UserName)) return true;
                 if (!string.IsNullOrEmpty(target.MachineNameFilter) && OneFilter(target.MachineNameFilter, entry.MachineName)) return true;
             }

@@ -60,11 +60,12 @@ namespace WelroFen
 
             smtpClient.Credentials = new NetworkCredential(parameters.UserName, parameters.Password);
 
-            // The finally block releases file attachments even when building the message or
-            // sending it throws.
+            // The finally block releases file attachments, the message and the client even when
+            // building the message or sending it throws.
+            MailMessage mailMessage = null;
             try
             {
-                var mailMessage = BuildMailMessage(parameters);
+                mailMessage = BuildMailMessage(parameters);
 
                 BuildAttachments(mailMessage, parameters);
                 
@@ -73,6 +74,8 @@ namespace WelroFen
             finally
             {
                 DisposeAttachments();
+                mailMessage?.Dispose();
+                smtpClient.Dispose();
             }
         }
 

@@ -209,9 +209,9 @@ namespace WelroFen
 			string[] names = new string[table.Columns.Count];
 			for (int j = 0; j < table.Columns.Count; j++)
 			{
-				// Captions are used both as display names and as row indexers. A caption that
-				// differs from its column name makes row[...] fail.
-				names[j] = table.Columns[j].Caption;
+				// Column names are used both as display names and as row indexers, since a
+				// caption may differ from its column name.
+				names[j] = table.Columns[j].ColumnName;
 				maxLenName = Math.Max(names[j].Length, maxLenName);
 			}
 

@@ -2,7 +2,9 @@ namespace WelroFen
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Configuration;
+    using System.Globalization;
     using System.Text;
 
     /// <summary>
@@ -68,11 +70,11 @@ namespace WelroFen
         public string ConnectionString { get { return this["connectionString"].ToString(); } set { this["connectionString"] = value; } }
 
         /// <summary>
-        /// Zero or a negative value means no limit and reads back as null; for example
+        /// Zero, a negative value or none means no limit and reads back as null; for example
         /// maxEntries="0" gives null, maxEntries="500" gives 500.
         /// </summary>
         [ConfigurationProperty("maxEntries")]
-        public int? MaxEntries { get { return (int)this["maxEntries"] > 0 ? (int?)this["maxEntries"] : null; } set { this["maxEntries"] = value; } }
+        public int? MaxEntries { get { return (int?)this["maxEntries"] > 0 ? (int?)this["maxEntries"] : null; } set { this["maxEntries"] = value; } }
 
         [ConfigurationProperty("fromEmail")]
         public string FromEmail { get { return this["fromEmail"].ToString(); } set { this["fromEmail"] = value; } }
@@ -213,11 +215,26 @@ namespace WelroFen
         public string Namespace { get { return this["namespace"].ToString(); } set { this["namespace"] = value; } }
 
         /// <summary>
-        /// The value is cast straight to Encoding, so the stored object must already be an Encoding
-        /// instance.
+        /// The attribute holds the encoding's web name, such as "utf-8".
         /// </summary>
         [ConfigurationProperty("currentEncoding")]
+        [TypeConverter(typeof(EncodingConverter))]
         public Encoding CurrentEncoding { get { return (Encoding)this["currentEncoding"]; } set { this["currentEncoding"] = value; } }
 
+        /// <summary>
+        /// Turns the currentEncoding attribute into its Encoding and back into its web name.
+        /// </summary>
+        internal sealed class EncodingConverter : ConfigurationConverterBase
+        {
+            public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+            {
+                return Encoding.GetEncoding((string)value);
+            }
+
+            public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
+            {
+                return ((Encoding)value).WebName;
+            }
+        }
     }
 }

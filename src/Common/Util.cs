@@ -33,9 +33,10 @@ namespace WelroFen.Common
 			if (string.IsNullOrEmpty(filePath)) return filePath;
 			string finalFilePath = filePath;
 
-			// Replace |DataDirectory| with the appropriate full path
+			// Replace |DataDirectory| with the appropriate full path; where the AppDomain has none
+			// set, it is the application's base folder.
 			if (finalFilePath.Contains("|DataDirectory|"))
-				finalFilePath = finalFilePath.Replace("|DataDirectory|", AppDomain.CurrentDomain.GetData("DataDirectory").ToString());
+				finalFilePath = finalFilePath.Replace("|DataDirectory|", (AppDomain.CurrentDomain.GetData("DataDirectory") ?? AppDomain.CurrentDomain.BaseDirectory).ToString());
 
 			// Replace Server.MapPath with the appropriate full path
 			Regex regex=new Regex("Server.MapPath\\(\"(?<MapPathValue>[^\"]+)\"\\)");
@@ -101,10 +102,9 @@ namespace WelroFen.Common
 					string sampleFile = System.IO.Path.Combine(sampleDir, "TSTFILE.TXT");
 					// Any failure along the way, whether creating, writing or deleting, is caught
 					// below and reported as false, never thrown.
-					FileStream fs = new FileStream(sampleFile, FileMode.OpenOrCreate);
-					System.IO.StreamWriter sw = new System.IO.StreamWriter(fs, Encoding.Default);
-					sw.Write("This is a test\n");
-					sw.Close();
+					using (FileStream fs = new FileStream(sampleFile, FileMode.OpenOrCreate))
+					using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fs, Encoding.Default))
+						sw.Write("This is a test\n");
 
 					// Now delete our sample file and directory
 					File.Delete(sampleFile);
@@ -263,9 +263,10 @@ namespace WelroFen.Common
 			// Replaces newlines with "|" character
 			input = input.Replace(Environment.NewLine, "|");
 
-			// Only commas trigger quoting, and embedded double quotes are then doubled. For
-			// example, a,"b" becomes "a,""b""".
-			if (input.IndexOf(",") > -1)
+			// A comma, a double quote or a line break left by another newline convention
+			// triggers quoting, and embedded double quotes are then doubled. For example, a,"b"
+			// becomes "a,""b""".
+			if (input.IndexOfAny(new[] { ',', '"', '\r', '\n' }) > -1)
 			{
 				// If using commas as a delimiter, then need to add quotes around it
 				input = String.Format(CultureInfo.InvariantCulture, "\"{0}\"", input.Replace("\"", "\"\""));

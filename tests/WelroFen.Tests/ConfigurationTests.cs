@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Text;
 using WelroFen.Targets;
 using Xunit;
 
@@ -158,7 +159,24 @@ namespace WelroFen.Tests
             log.Info("hello");
             ((FileTarget)log.Config.Targets.Single()).CloseConnection();
             Assert.Contains("] hello, Last Milliseconds: ", File.ReadAllText(logFile));
+            var section = (LoggingTargetConfigurationSection)AppConfigLogic.CurrentConfiguration.Sections["LoggingTargets"];
+            Assert.Null(section.Targets.Cast<TargetConfigurationElement>().Single().MaxEntries);
             log.SaveConfigurationToAppConfigOrWebConfig(path);
+        }
+
+        [Fact]
+        public void AnEncodingIsSavedAndLoadedByItsName()
+        {
+            string path = Path.Combine(_folder, "app.config");
+            File.WriteAllText(path, AppConfigXml.Substring(0, AppConfigXml.IndexOf("  <Default>"))
+                + "  <LoggingTargets>\n    <Target name=\"WebserviceTarget\" currentEncoding=\"utf-16\" />\n  </LoggingTargets>\n</configuration>");
+            var log = new ConcreteLog();
+            log.LoadConfigurationFromAppConfig(path);
+            Assert.Equal(Encoding.Unicode, ((WebserviceTarget)log.Config.Targets.Single()).CurrentEncoding);
+
+            ((WebserviceTarget)log.Config.Targets.Single()).CurrentEncoding = Encoding.UTF32;
+            log.SaveConfigurationToAppConfigOrWebConfig(path);
+            Assert.Contains("currentEncoding=\"utf-32\"", File.ReadAllText(path));
         }
     }
 }

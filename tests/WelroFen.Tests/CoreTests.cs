@@ -92,12 +92,19 @@ namespace WelroFen.Tests
             other.NamespaceFilter = "Other.Namespace";
             var star = TestLog.Builder("star");
             star.MachineNameFilter = "*";
-            var log = TestLog.With(prefix, exact, other, star);
+            var thread = TestLog.Builder("thread");
+            thread.ThreadNameFilter = "worker*";
+            var log = TestLog.With(prefix, exact, other, star, thread);
             log.Info("m");
             Assert.Single(prefix.Lines());
             Assert.Single(exact.Lines());
             Assert.Empty(other.Lines());
             Assert.Single(star.Lines());
+            Assert.Empty(thread.Lines());
+            var worker = new Thread(() => log.Info("from the worker")) { Name = "worker 1" };
+            worker.Start();
+            worker.Join();
+            Assert.Equal(new[] { "INFO|from the worker|" }, thread.Lines());
         }
 
         [Fact]
@@ -159,7 +166,7 @@ namespace WelroFen.Tests
         public void LogDataTableDataSetAndDataViewWriteTheRows()
         {
             var table = new DataTable("T");
-            table.Columns.Add("Name");
+            table.Columns.Add("Name").Caption = "Customer name";
             table.Rows.Add("alpha");
             table.Rows.Add("beta");
             var set = new DataSet();
@@ -235,6 +242,24 @@ namespace WelroFen.Tests
             Assert.StartsWith("    ==END Step (Inner), Elapsed Milliseconds: ", lines[3]);
             Assert.True(double.Parse(lines[3].Split(':')[1]) >= 50);
             Assert.StartsWith("==END Run (Outer)", lines[4]);
+        }
+
+        [Fact]
+        public void ThreadsPushingAndPoppingOnOneLogLeaveItsStackEmpty()
+        {
+            var sb = new StringBuilderTarget { MessageFormat = "%Indent%%Message%%NewLine%" };
+            var log = TestLog.With(sb);
+            log.Config.IsDebugEnabled = false;
+            System.Threading.Tasks.Task.WaitAll(Enumerable.Range(0, 4).Select(t => System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 2000; i++)
+                {
+                    log.PushMethod("Worker", "Run" + t);
+                    log.PopMethod("Worker", "Run" + t);
+                }
+            })).ToArray());
+            log.Info("after");
+            Assert.Equal(new[] { "after" }, sb.Lines());
         }
 
         [Fact]

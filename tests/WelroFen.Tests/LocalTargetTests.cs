@@ -130,11 +130,23 @@ namespace WelroFen.Tests
         }
 
         [Fact]
+        public void ADataDirectoryPathWithoutADataDirectorySetGoesToTheBaseFolder()
+        {
+            string name = "welrofen-" + Guid.NewGuid().ToString("N") + ".txt";
+            var log = TestLog.With(new FileTarget("|DataDirectory|/" + name));
+            log.Info("here");
+            log.CloseAllConnections();
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+            Assert.Contains("] here,", System.IO.File.ReadAllText(path));
+            System.IO.File.Delete(path);
+        }
+
+        [Fact]
         public void CsvTargetQuotesFieldsSoEachEntryKeepsItsColumns()
         {
             var log = TestLog.With(new CsvTarget(PathOf("log.csv")));
             log.Info("she said \"hi\", then left", "two" + Environment.NewLine + "lines");
-            log.Warn("plain");
+            log.Warn("plain", "carriage\rreturn");
             log.CloseAllConnections();
             using (var parser = new TextFieldParser(PathOf("log.csv")) { Delimiters = new[] { "," }, HasFieldsEnclosedInQuotes = true })
             {
@@ -144,7 +156,9 @@ namespace WelroFen.Tests
                 Assert.Equal("she said \"hi\", then left", first[1]);
                 Assert.Equal("two|lines", first[2]);
                 Assert.Equal("INFO", first[4]);
-                Assert.Equal("WARN", parser.ReadFields()[4]);
+                string[] second = parser.ReadFields();
+                Assert.Equal("WARN", second[4]);
+                Assert.Equal("carriage\rreturn", second[2]);
             }
         }
 
