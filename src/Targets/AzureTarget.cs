@@ -65,10 +65,10 @@ namespace WelroFen.Targets
             sql += "values(@LogDate,@Message,@Additional,@ElapsedMilliseconds,@LogLevel,@MachineName,@UserName,@ProcessName,@CallingMethod,@LineNumber)";
             var command = new SqlCommand(sql, _conn);
             command.CommandType = CommandType.Text;
-            // Null strings go through as null values, which SqlCommand does not send, so NOT NULL
-            // columns need non-null values.
+            // A null value is not sent by SqlCommand, so missing additional data goes as DBNull into
+            // its NULL column; NOT NULL columns need non-null values.
             command.Parameters.Add("@Message", SqlDbType.Text).Value = entry.Message;
-            command.Parameters.Add("@Additional", SqlDbType.Text).Value = entry.AdditionalData;
+            command.Parameters.Add("@Additional", SqlDbType.Text).Value = (object)entry.AdditionalData ?? DBNull.Value;
 
             if (UseDateTimeOffset)
                 command.Parameters.Add("@LogDate", SqlDbType.DateTimeOffset).Value = entry.LogDate;
@@ -131,16 +131,17 @@ namespace WelroFen.Targets
             string fullTableName;
             string shortTableName;
             // Only the first two dot-separated parts are used; names without a schema go into dbo.
+            // Brackets are stripped before quoting, as QuoteTableName does for the inserts.
             if (tableName.Contains("."))
             {
                 string[] parts = tableName.Split('.');
-                fullTableName = String.Format("{0}.{1}", QuoteIdentifier(parts[0]), QuoteIdentifier(parts[1]));
-                shortTableName = parts[1];
+                fullTableName = String.Format("{0}.{1}", QuoteIdentifier(parts[0].Trim('[', ']')), QuoteIdentifier(parts[1].Trim('[', ']')));
+                shortTableName = parts[1].Trim('[', ']');
             }
             else
             {
-                fullTableName = "[dbo]." + QuoteIdentifier(tableName);
-                shortTableName = tableName;
+                fullTableName = "[dbo]." + QuoteIdentifier(tableName.Trim('[', ']'));
+                shortTableName = tableName.Trim('[', ']');
             }
 
             string createTable = "CREATE TABLE " + fullTableName + " ([LogID] [int] IDENTITY (1, 1) NOT NULL ," +

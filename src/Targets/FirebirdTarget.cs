@@ -91,7 +91,7 @@ namespace WelroFen.Targets
             p = cmd.Parameters.Add("?", OdbcType.VarChar, 100);
             p.Value = entry.LineNumber;
 
-            cmd.ExecuteNonQuery();
+            using (cmd) cmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -135,9 +135,8 @@ namespace WelroFen.Targets
         {
             //create the table
             string sqlCmd = "CREATE TABLE " + tableName + " (LogID BIGINT NOT NULL, PRIMARY KEY (LogID),";
-            // LogDate is a DATE column, which holds no time of day in Firebird dialect 3, so the
-            // time from entry.LogDate may be lost.
-            sqlCmd += "LogDate DATE, Message VARCHAR(8000), Additional VARCHAR(8000), ElapsedMilliseconds FLOAT, LogLevel VARCHAR(50), MachineName VARCHAR(100), UserName VARCHAR(100), ProcessName VARCHAR(100), CallingMethod VARCHAR(255), LineNumber VARCHAR(100))";
+            // LogDate is a TIMESTAMP column, since a DATE holds no time of day in Firebird dialect 3.
+            sqlCmd += "LogDate TIMESTAMP, Message VARCHAR(8000), Additional VARCHAR(8000), ElapsedMilliseconds FLOAT, LogLevel VARCHAR(50), MachineName VARCHAR(100), UserName VARCHAR(100), ProcessName VARCHAR(100), CallingMethod VARCHAR(255), LineNumber VARCHAR(100))";
 
             var cmd = new OdbcCommand(sqlCmd, _conn) {CommandType = CommandType.Text};
             cmd.ExecuteNonQuery();

@@ -142,8 +142,8 @@ namespace WelroFen.Targets
         /// <param name="tableName"><b>Required.</b> Name of the table to clear</param>
         public override void ClearTable(string tableName)
         {
-            // Deletes from the TableName property; the tableName argument is not used.
-            var cmd = new OleDbCommand("delete from " + TableName, _conn);
+            // Deletes from the table it is given.
+            var cmd = new OleDbCommand("delete from " + tableName, _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
         }

@@ -160,9 +160,10 @@ namespace WelroFen.Targets
 			sql += " THEN";
 			sql += " BEGIN";
 			sql += " SET @val = pMaxEntries;";
-			// TempTable is a fixed name, so two concurrent calls can collide on CREATE, and a
-			// failure before DROP leaves it behind.
-			sql += " CREATE TABLE TempTable(ID INT);";
+			// TempTable is a temporary table, kept apart for each connection, and one that a
+			// failure before DROP left behind is dropped first.
+			sql += " DROP TEMPORARY TABLE IF EXISTS TempTable;";
+			sql += " CREATE TEMPORARY TABLE TempTable(ID INT);";
 			sql += " PREPARE STMT FROM 'Insert Into TempTable Select LogID From " + tableName + " order by LogID Desc LIMIT ?';";
 			sql += " EXECUTE STMT USING @val;";
 			sql += " SET @maxVal = (SELECT MAX(LogID) FROM " + tableName + ");";
@@ -170,7 +171,7 @@ namespace WelroFen.Targets
 			// rows. Example: max LogID 100 and pMaxEntries 10 deletes LogID 1 to 91, keeping 92 to
 			// 100, and the insert then brings the count to 10.
 			sql += " DELETE FROM " + tableName + " where LogID <= @maxVal - pMaxEntries + 1 and pMaxEntries > 0;";
-			sql += " DROP TABLE TempTable;";
+			sql += " DROP TEMPORARY TABLE TempTable;";
 			sql += " END;";
 			sql += " END IF;";
 			// LogID is left out so AUTO_INCREMENT from CreateTable assigns it.
@@ -196,9 +197,8 @@ namespace WelroFen.Targets
 		public void CreateTable(string tableName)
 		{
 			
-			// MEDIUMINT caps LogID, which bounds how many rows can ever be inserted into the
-			// table.
-			var cmdTable = new OdbcCommand("CREATE TABLE " + tableName + " (LogID MEDIUMINT NOT NULL AUTO_INCREMENT," +
+			// LogID is an INT, so ids go on past MEDIUMINT's 8388607.
+			var cmdTable = new OdbcCommand("CREATE TABLE " + tableName + " (LogID INT NOT NULL AUTO_INCREMENT," +
 			                                "LogDate datetime NOT NULL ,Message LONGTEXT NOT NULL,Additional LONGTEXT NULL," +
 			                                "ElapsedMilliseconds FLOAT NOT NULL ,LogLevel varchar(50) NOT NULL ,MachineName varchar(100) NOT NULL," +
 			                                "UserName varchar(100) NOT NULL,ProcessName varchar(100) NOT NULL ,CallingMethod varchar(255) NULL," +

@@ -94,7 +94,7 @@ namespace WelroFen.Targets
             p = cmd.Parameters.Add(ParameterCharacter + "LineNumber", OdbcType.VarChar, 100);
             p.Value = entry.LineNumber;
 
-            cmd.ExecuteNonQuery();
+            using (cmd) cmd.ExecuteNonQuery();
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace WelroFen.Targets
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.Add("@Message", SqlDbType.Text).Value = entry.Message;
 
-            cmd.Parameters.Add("@Additional", SqlDbType.Text).Value = entry.AdditionalData;
+            cmd.Parameters.Add("@Additional", SqlDbType.Text).Value = (object)entry.AdditionalData ?? DBNull.Value;
             // The LogDate type must agree with the column type CreateTable chose for the same
             // UseDateTimeOffset setting.
             if (UseDateTimeOffset)

@@ -174,13 +174,17 @@ namespace SqlServerStandIn
 
         private static string Key(string name)
         {
-            string key = string.Join(".", name.Split('.').Select(part => part.Trim('[', ']')));
+            // A bracketed part loses its brackets, and a doubled ] in it stands for one.
+            string key = string.Join(".", name.Split('.').Select(part => part.StartsWith("[") && part.EndsWith("]") ? part.Substring(1, part.Length - 2).Replace("]]", "]") : part));
             return key.StartsWith("dbo.", StringComparison.OrdinalIgnoreCase) ? key.Substring(4) : key;
         }
 
         private static object Value(string term, Dictionary<string, object> parameters)
         {
-            return term.StartsWith("@") ? parameters[term] : term.Trim('\'');
+            if (!term.StartsWith("@")) return term.Trim('\'');
+            object value;
+            if (!parameters.TryGetValue(term, out value)) throw new ServerError(8178, 1, "The statement expects the parameter '" + term + "', which was not supplied.");
+            return value;
         }
 
         /// <summary>

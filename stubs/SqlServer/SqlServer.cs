@@ -218,8 +218,11 @@ namespace SqlServerStandIn
             while (!request.AtEnd)
             {
                 string name = request.Unicode(request.Byte());
-                request.Byte();
-                values.Add(new KeyValuePair<string, object>(name, request.Value()));
+                // A parameter whose status asks for its default value (a null Value in SqlClient)
+                // is not supplied.
+                bool useDefault = (request.Byte() & 0x02) != 0;
+                object value = request.Value();
+                if (!useDefault) values.Add(new KeyValuePair<string, object>(name, value));
             }
 
             var parameters = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

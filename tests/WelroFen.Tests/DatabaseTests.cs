@@ -80,11 +80,13 @@ namespace WelroFen.Tests
         public void MySqlTargetCreatesItsTableAndProcedureAndKeepsMaxEntries()
         {
             string connectionString = MariaDb();
-            foreach (string name in new[] { "tblLog", "tblOther" })
+            foreach (string name in new[] { "tblLog", "tblOther", "TempTable" })
             {
                 Execute(connectionString, "DROP TABLE IF EXISTS " + name);
                 Execute(connectionString, "DROP PROCEDURE IF EXISTS SPINSERT" + name.ToUpper());
             }
+            // The work table that a prune cut short leaves behind.
+            Execute(connectionString, "CREATE TABLE TempTable (ID INT)");
             var target = new MySqlTarget { ConnectionString = connectionString, MaxEntries = 3 };
             var log = TestLog.With(target);
             LogTen(log);
@@ -95,6 +97,11 @@ namespace WelroFen.Tests
 
             log.ClearLog();
             Assert.Empty(Rows(connectionString, "select * from tblLog"));
+            // Ids past 8388607, MEDIUMINT's largest, are still given out.
+            Execute(connectionString, "ALTER TABLE tblLog AUTO_INCREMENT = 8388607");
+            log.Info("late 1");
+            log.Info("late 2");
+            Assert.Equal(2, Rows(connectionString, "select * from tblLog").Count);
 
             target.TableName = "tblOther";
             log.Warn("elsewhere", "x");

@@ -84,6 +84,16 @@ namespace WelroFen.Tests
         }
 
         [Fact]
+        public void AnEntryWithoutAdditionalDataIsInsertedWithANull()
+        {
+            var log = TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "AzureLog" }, new SqlServerTarget { ConnectionString = ConnectionString });
+            log.Config.IsFailSafeLoggingEnabled = false;
+            log.Info("no additional", null);
+            Assert.Equal(DBNull.Value, _server.Database.Rows("AzureLog").Single()["Additional"]);
+            Assert.Equal(DBNull.Value, _server.Database.Rows("tblLog").Single()["Additional"]);
+        }
+
+        [Fact]
         public void ANewConnectionStringIsTheOneTheNextEntryOpens()
         {
             using (var second = new SqlServer())
@@ -124,6 +134,11 @@ namespace WelroFen.Tests
             }
             Assert.Equal(2, _server.Database.Rows("log.AppLog").Count);
             Assert.Equal(2, _server.Database.Rows("log.SqlLog").Count);
+
+            var bracketed = TestLog.With(new AzureTarget { ConnectionString = ConnectionString, TableName = "[log].[Bracketed]" });
+            bracketed.Config.IsFailSafeLoggingEnabled = false;
+            bracketed.Info("in brackets");
+            Assert.Equal("in brackets", _server.Database.Rows("log.Bracketed").Single()["Message"]);
         }
 
         [Fact]
