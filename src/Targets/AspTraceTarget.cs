@@ -39,7 +39,7 @@ namespace WelroFen.Targets
         private void Initialize()
         {
             // Takes the context of whatever request is current on this thread; in asynchronous
-            // mode that may be none, and then nothing is ever logged.
+            // mode that may be none, and then nothing is logged until a request is current.
             Context = HttpContext.Current;
             if (Context != null)
                 Context.Trace.IsEnabled = true;
@@ -49,7 +49,8 @@ namespace WelroFen.Targets
 
         public override bool LogMessage(LogEntry entry)
         {
-            if (!_initialized)
+            // A later request's context replaces that of the finished one.
+            if (!_initialized || (HttpContext.Current != null && HttpContext.Current != Context))
             {
                 _initialized = true;
 

@@ -133,12 +133,18 @@ namespace WelroFen.Targets
 		/// <returns>Log entry, or null</returns>
 		private LogEntry GetQueuedEvent()
 		{
-			lock ( _events )
+			// An empty queue ends the worker. It lets go of the worker under the lock that
+			// StartProcessThread takes, so an entry queued from then on starts a new one.
+			lock ( _locker )
 			{
-				if ( _events.Count > 0 )
+				lock ( _events )
 				{
-					return _events.Peek();
+					if ( _events.Count > 0 )
+					{
+						return _events.Peek();
+					}
 				}
+				_logThread = null;
 			}
 			return null;
 		}
@@ -199,13 +205,11 @@ namespace WelroFen.Targets
 				return true;
 			}
 
+			// ThreadState is a set of flags, so each state is tested as a flag; a background thread
+			// adds its own.
 			if ( !myThread.IsAlive ||
-				myThread.ThreadState == ThreadState.AbortRequested ||
-				myThread.ThreadState == ThreadState.Suspended ||
-				myThread.ThreadState == ThreadState.SuspendRequested ||
-				myThread.ThreadState == ThreadState.Stopped ||
-				myThread.ThreadState == ThreadState.StopRequested ||
-				myThread.ThreadState == ThreadState.Aborted )
+				( myThread.ThreadState & ( ThreadState.AbortRequested | ThreadState.Suspended | ThreadState.SuspendRequested |
+					ThreadState.Stopped | ThreadState.StopRequested | ThreadState.Aborted ) ) != 0 )
 			{
 
 				return true;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Timers;
 using WelroFen.Common;
 
@@ -318,9 +319,13 @@ namespace WelroFen.Targets
 		public override void ClearLog()
 		{
 			base.ClearLog();
-			CloseConnection();
-			if ( File.Exists( LogFilePathExpanded ) )
-				File.Delete( LogFilePathExpanded );
+			// Under the lock of the writes and the close timer, so the file is not deleted in use.
+			lock ( _locker )
+			{
+				CloseConnection();
+				if ( File.Exists( LogFilePathExpanded ) )
+					File.Delete( LogFilePathExpanded );
+			}
 		}
 
 		/// <summary>
@@ -341,15 +346,19 @@ namespace WelroFen.Targets
 		public virtual void CloseConnection()
 		{
 			// The final roll happens here, before the streams are closed, because the discard
-			// style needs the open reader and writer.
-			if ( _connectionOpen )
+			// style needs the open reader and writer. The lock keeps a path change or ClearLog
+			// from closing while the close timer does.
+			lock ( _locker )
 			{
-				if ( this.NeedRolling( true ) ) {
-					FileRolling();
+				if ( _connectionOpen )
+				{
+					if ( this.NeedRolling( true ) ) {
+						FileRolling();
+					}
+					_connectionOpen = false;
+					_writer.Close();
+					_stream.Close();
 				}
-				_connectionOpen = false;
-				_writer.Close();
-				_stream.Close();
 			}
 		}
 
@@ -367,7 +376,11 @@ namespace WelroFen.Targets
 				// Opening resets the entry count, so rolling by count only counts entries written
 				// since this open.
 				Initialize();
+				bool created = !File.Exists( LogFilePathExpanded );
 				_stream = new FileStream( LogFilePathExpanded, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read, BUFFER_SIZE, false );
+				// A file made again under an archived file's name may be given its creation time
+				// by the file system, so a new file is stamped now for time rolling.
+				if ( created ) File.SetCreationTime( LogFilePathExpanded, DateTime.Now );
 				_writer = new BinaryWriter( _stream );
 				_reader = new StreamReader( _stream );
 				_connectionOpen = true;
@@ -381,8 +394,9 @@ namespace WelroFen.Targets
 		{
 			_header = Header.ToCharArray();
 			_footer = Footer.ToCharArray();
-			_headerLength = _header.Length;
-			_footerLength = _footer.Length;
+			// The writer writes UTF-8, so the lengths are counted in its bytes.
+			_headerLength = Encoding.UTF8.GetByteCount( _header );
+			_footerLength = Encoding.UTF8.GetByteCount( _footer );
 			_currentCount = 0;
 		}
 
@@ -601,10 +615,9 @@ namespace WelroFen.Targets
 
 			if ( index != -1 )
 			{
-				// Now we have the end-of-the-line.
-				// Going to seek to that location in the file.
-				_reader.BaseStream.Seek( index + Environment.NewLine.Length, SeekOrigin.Begin );
-				var newContents = _reader.ReadToEnd();
+				// Now we have the end-of-the-line. The kept text is cut from the contents read, since
+				// the index counts characters and not the file's bytes.
+				var newContents = contents.Substring( index + Environment.NewLine.Length );
 				// Going to close the stream so I can truncate the file, and rewrite it.
 				_stream.Close();
 
@@ -630,8 +643,8 @@ namespace WelroFen.Targets
 			ProcessLine();
 
 			// Each entry overwrites the footer from where it starts, and the footer is then
-			// written again after it, so the footer stays last. The offset counts characters, so
-			// it matches bytes only when the footer encodes at one byte per character.
+			// written again after it, so the footer stays last. The offset is the footer's length
+			// in bytes.
 			_writer.Seek( -_footerLength, SeekOrigin.End );
 			_writer.Write( CurrentLine.ToCharArray() );
 			_writer.Write( _footer );

@@ -256,8 +256,9 @@ namespace WelroFen.Targets
 		{
 			_header = Header.ToCharArray();
 			_footer = Footer.ToCharArray();
-			_headerLength = _header.Length;
-			_footerLength = _footer.Length;
+			// Header and footer are written as UTF-8, so the lengths are counted in its bytes.
+			_headerLength = Encoding.UTF8.GetByteCount( _header );
+			_footerLength = Encoding.UTF8.GetByteCount( _footer );
 		}
 
 		/// <summary>
@@ -267,8 +268,7 @@ namespace WelroFen.Targets
 		{
 			ProcessLine();
 
-			// This seek counts footer characters, while the footer is written as UTF-8 bytes, so
-			// the two match only for single-byte footers.
+			// The seek goes back over the footer's UTF-8 bytes.
 			_fileStream.Seek( -_footerLength, SeekOrigin.End );
 			_fileStream.Write( Encoding.UTF8.GetBytes( CurrentLine ), 0, Encoding.UTF8.GetByteCount( CurrentLine ) );
 			_fileStream.Write( Encoding.UTF8.GetBytes( _footer ), 0, Encoding.UTF8.GetByteCount( _footer ) );

@@ -180,12 +180,12 @@ namespace WelroFen.Targets
             //Creating entry before saving to make sure it doesn't crash before we save.
             byte[] entryData = BinaryEntry(entry);
 
-            // A full (or absent) section needs a new section before this entry; otherwise the
-            // entry's offset goes into a free slot of the last one.
+            // A full (or absent) section needs a new section before this entry; the entry's offset
+            // then goes into the next free slot of the last one, which also sets the link of a
+            // section that this entry fills, as one of IndexSize 1 is at once.
             if (_logEntries % _indexSize == 0)
                 AddNewIndexSection();
-            else
-                SeekToIndex(entryData);
+            SeekToIndex(entryData);
 
             // Entry data is always appended at the end of the file, after its index slot has been
             // written.

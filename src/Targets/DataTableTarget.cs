@@ -22,8 +22,8 @@ namespace WelroFen.Targets
         {
             Name = "DataTableTarget";
 
-            // This table has no columns; the first LogMessage call replaces it with a new, fully
-            // defined one, so a table read before any entry is not the one that gets rows.
+            // This table has no columns; the first LogMessage call adds them, so a table read
+            // before any entry is the one that gets rows.
             DataTable = new DataTable("DataTableTarget");
         }
 
@@ -39,9 +39,9 @@ namespace WelroFen.Targets
 
         private void Initialized()
         {
-            // A new table is built rather than reusing the current one, so a DataTable assigned
-            // from outside before the first entry is replaced.
-            DataTable = new DataTable("DataTableTarget");
+            // The columns go into the current table, so a DataTable read or assigned from outside
+            // before the first entry is the one that gets rows.
+            DataTable = DataTable ?? new DataTable("DataTableTarget");
 
             DataTable.Columns.Add("Level", typeof(string));
             DataTable.Columns.Add("LogDate", typeof(DateTime));

@@ -35,10 +35,10 @@ namespace WelroFen.Targets
         {
             if (!_initialized)
             {
-                // The first LogMessage call replaces any stream assigned beforehand with a new
-                // one; a stream assigned after that is kept.
+                // The first LogMessage call makes a new stream only when none was assigned
+                // beforehand.
                 _initialized = true;
-                MemStream = new MemoryStream();
+                MemStream = MemStream ?? new MemoryStream();
             }
         }
 

@@ -48,11 +48,11 @@ namespace WelroFen.Targets
 		/// <returns>True if successful, false if not</returns>
 		public override bool LogMessage(LogEntry entry)
 		{
-			// A category created here has no counters, so the PerformanceCounter for CounterName
-			// cannot be opened in it.
+			// A category created here holds the counter CounterName, of the given Type.
 			if (!PerformanceCounterCategory.Exists(Category))
 			{
 				CounterCreationDataCollection counters = new CounterCreationDataCollection();
+				counters.Add(new CounterCreationData(CounterName, "", Type));
 				PerformanceCounterCategory.Create(Category, "", PerformanceCounterCategoryType.MultiInstance, counters);
 			}
 			OpenConnection();

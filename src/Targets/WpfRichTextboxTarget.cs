@@ -86,15 +86,13 @@ namespace WelroFen.Targets
             // shown.
             if (RichTextboxControl == null) RichTextboxControl = new System.Windows.Controls.RichTextBox();
             string msg = FormatMessage(entry);
+            // The end of the text before the append, with backward gravity, so it stays where the
+            // new message begins whatever paragraphs the document holds.
+            var end = RichTextboxControl.Document.ContentEnd.GetInsertionPosition(LogicalDirection.Backward).GetPositionAtOffset(0, LogicalDirection.Backward);
             RichTextboxControl.AppendText(msg);
 
             //modify selection
             var start = RichTextboxControl.Document.ContentEnd;
-            // The offset counts plain-text characters from the document start. Example: 100
-            // characters of text after appending a 20-character message gives offset 81, about
-            // where the new message begins. Paragraph breaks can make text offsets and pointer
-            // offsets differ.
-            var end =  RichTextboxControl.Document.ContentStart.GetPositionAtOffset(RichTextboxControlText.Length - msg.Length + 1, LogicalDirection.Forward); 
             // Selects from the new message to the end, then colours only that range by level.
             RichTextboxControl.Selection.Select(end, start);
             RichTextboxControl.Selection.ApplyPropertyValue(System.Windows.Controls.Control.ForegroundProperty, new System.Windows.Media.SolidColorBrush(GetLogColor(entry)));
@@ -107,8 +105,8 @@ namespace WelroFen.Targets
         public override void ClearLog()
         {
             base.ClearLog();
-            // Throws if no control has been assigned or created yet.
-            RichTextboxControl.Document.Blocks.Clear();
+            // Nothing to clear while no control has been assigned or created.
+            RichTextboxControl?.Document.Blocks.Clear();
         }
     }
 }

@@ -30,8 +30,8 @@ namespace WelroFen.Targets
         public override void ClearLog()
         {
             base.ClearLog();
-            // Throws if no box has been assigned or created yet.
-            WpfTextBox.Clear();
+            // Nothing to clear while no box has been assigned or created.
+            WpfTextBox?.Clear();
         }
     }
 }

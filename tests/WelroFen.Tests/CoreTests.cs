@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -289,6 +290,40 @@ namespace WelroFen.Tests
             Assert.Equal(0, log.QueueLength);
             Assert.Equal(2000, sb.Lines().Length);
             Assert.Equal("INFO|entry 1999|", sb.Lines().Last());
+        }
+
+        /// <summary>
+        /// Keeps the messages instead of writing a file; its CloseConnection, which the
+        /// asynchronous worker calls once the queue is empty, signals and then takes a while.
+        /// </summary>
+        private sealed class SlowClosingTarget : BaseFileTarget
+        {
+            public readonly List<string> Messages = new List<string>();
+            public readonly ManualResetEventSlim Closing = new ManualResetEventSlim();
+
+            public override bool LogMessage(LogEntry entry)
+            {
+                lock (Messages) Messages.Add(entry.Message);
+                return true;
+            }
+
+            public override void CloseConnection()
+            {
+                Closing.Set();
+                Thread.Sleep(300);
+            }
+        }
+
+        [Fact]
+        public void AnEntryQueuedWhileTheWorkerEndsIsStillWritten()
+        {
+            var target = new SlowClosingTarget { Mode = LoggingMode.Asynchronous };
+            var log = TestLog.With(target);
+            log.Info("first");
+            Assert.True(target.Closing.Wait(5000));
+            log.Info("second");
+            Assert.True(log.Flush(3000));
+            Assert.Equal(new[] { "first", "second" }, target.Messages);
         }
 
         [Fact]

@@ -60,6 +60,14 @@ namespace WelroFen.Tests
             Assert.Equal(4, new PerformanceCounter(category, "Entries", "app", true).RawValue);
             Assert.Equal(1, new PerformanceCounter(category, "Other", "app", true).RawValue);
             log.CloseAllConnections();
+
+            // A category that does not exist yet is made with the target's counter.
+            string made = "WelroFen" + Guid.NewGuid().ToString("N");
+            var fresh = TestLog.With(new PerfCounterTarget { Category = made, CounterName = "Entries", Instance = "app", Type = PerformanceCounterType.NumberOfItems64 });
+            fresh.Config.IsFailSafeLoggingEnabled = false;
+            fresh.Info("1"); fresh.Info("2");
+            Assert.Equal(2, new PerformanceCounter(made, "Entries", "app", true).RawValue);
+            fresh.CloseAllConnections();
         }
 
         [Fact]
@@ -158,6 +166,11 @@ namespace WelroFen.Tests
 
             log.ClearLog();
             Assert.Null(HttpContext.Current.Items["entry"]);
+
+            // The next request gets the entries logged while it is current.
+            StartRequest();
+            log.Warn("next request");
+            Assert.Equal("WARN next request", HttpContext.Current.Items["entry"]);
         }
     }
 }

@@ -47,6 +47,10 @@ namespace WelroFen.Tests
             LogAll(log, "1", "2", "3", "4", "5", "6", "7", "8", "9", "10");
             log.CloseAllConnections();
             Assert.Equal("8\n9\n10\n".Replace("\n", Environment.NewLine), Read("app.txt"));
+
+            LogAll(log, "größe 11", "größe 12", "größe 13", "größe 14", "größe 15");
+            log.CloseAllConnections();
+            Assert.Equal("größe 13\ngröße 14\ngröße 15\n".Replace("\n", Environment.NewLine), Read("app.txt"));
         }
 
         [Fact]
@@ -106,13 +110,13 @@ namespace WelroFen.Tests
         {
             var target = File(RollingStyle.NoRolling);
             target.Header = "<begin>" + Environment.NewLine;
-            target.Footer = "<end>" + Environment.NewLine;
+            target.Footer = "<énd>" + Environment.NewLine;
             var log = TestLog.With(target);
             LogAll(log, "1", "2");
             log.CloseAllConnections();
             log.Info("3");
             log.CloseAllConnections();
-            Assert.Equal("<begin>\n1\n2\n3\n<end>\n".Replace("\n", Environment.NewLine), Read("app.txt"));
+            Assert.Equal("<begin>\n1\n2\n3\n<énd>\n".Replace("\n", Environment.NewLine), Read("app.txt"));
             log.ClearLog();
             Assert.False(System.IO.File.Exists(PathOf("app.txt")));
         }
@@ -230,6 +234,12 @@ namespace WelroFen.Tests
             Assert.Equal(LoggingLevel.WARN, all[5].Level);
             Assert.Equal(nameof(BinaryFileTargetReadsEntriesBackByPageAcrossIndexSections), all[5].MethodName);
             reopened.CloseConnection();
+
+            var single = new BinaryFileTarget(PathOf("single.bin")) { IndexSize = 1 };
+            LogAll(TestLog.With(single), "one", "two");
+            single.CloseConnection();
+            Assert.Equal(new[] { "one", "two" }, single.GetLogEntries(1, 10).Select(e => e.Message));
+            single.CloseConnection();
         }
 
         [Fact]
@@ -253,7 +263,7 @@ namespace WelroFen.Tests
         public void IsolatedTargetsWriteToTheirPathInIsolatedStorage()
         {
             string id = Guid.NewGuid().ToString("N");
-            var file = new IsolatedFileTarget(id + ".txt") { MessageFormat = "%Message%%NewLine%" };
+            var file = new IsolatedFileTarget(id + ".txt") { MessageFormat = "%Message%%NewLine%", Footer = "énd" };
             var csv = new IsolatedCsvTarget(id + ".csv");
             var html = new IsolatedHtmlTarget(id + ".htm");
             var xml = new IsolatedXmlTarget(id + ".xml");
@@ -261,7 +271,7 @@ namespace WelroFen.Tests
             log.Info("a, <b>");
             log.Warn("second");
             Func<BaseIsolatedFileTarget, string> text = t => Encoding.UTF8.GetString(t.GetFileBytes(t.LogFilePath));
-            Assert.Equal("a, <b>\nsecond\n".Replace("\n", Environment.NewLine), text(file));
+            Assert.Equal("a, <b>\nsecond\nénd".Replace("\n", Environment.NewLine), text(file));
             Assert.Contains(",\"a, <b>\",", text(csv));
             Assert.StartsWith("Log Time,Message", text(csv));
             Assert.Contains("<tr class=\"WARN\">", text(html));
@@ -313,14 +323,16 @@ namespace WelroFen.Tests
         [Fact]
         public void MemoryTargetsHoldTheEntriesUntilClearLog()
         {
-            var stream = new MemoryStreamTarget { MessageFormat = TestLog.SimpleFormat };
+            var own = new MemoryStream();
+            var stream = new MemoryStreamTarget { MessageFormat = TestLog.SimpleFormat, MemStream = own };
             var table = new DataTableTarget();
+            System.Data.DataTable bound = table.DataTable;
             var nothing = new NullTarget();
             var log = TestLog.With(stream, table, nothing);
             log.Info("a");
             log.Error("b", "more");
-            Assert.Equal("INFO|a|\nERROR|b|more\n".Replace("\n", Environment.NewLine), Encoding.UTF8.GetString(stream.MemStream.ToArray()));
-            Assert.Equal(new object[] { "INFO", "ERROR" }, table.DataTable.Rows.Cast<System.Data.DataRow>().Select(r => r["Level"]));
+            Assert.Equal("INFO|a|\nERROR|b|more\n".Replace("\n", Environment.NewLine), Encoding.UTF8.GetString(own.ToArray()));
+            Assert.Equal(new object[] { "INFO", "ERROR" }, bound.Rows.Cast<System.Data.DataRow>().Select(r => r["Level"]));
             Assert.Equal("b", table.DataTable.Rows[1]["Message"]);
             Assert.Equal(2, nothing.LogCount);
             log.ClearLog();
