@@ -105,7 +105,7 @@ namespace WelroFen.Targets
                 // Example: max 500 with MaxEntries 100 removes ids up to 401.
                 var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
-                cmd.ExecuteNonQuery();
+                using (cmd) cmd.ExecuteNonQuery();
             }
         }
 

@@ -66,7 +66,7 @@ namespace WelroFen.Targets
             cmd.Parameters.AddWithValue("@ProcessName", entry.ProcessName);
             cmd.Parameters.AddWithValue("@CallingMethod", entry.CallingMethod);
             cmd.Parameters.AddWithValue("@LineNumber", entry.LineNumber);
-            cmd.ExecuteNonQuery();
+            using (cmd) cmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace WelroFen.Targets
                 //delete command
                 var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
-                cmd.ExecuteNonQuery();
+                using (cmd) cmd.ExecuteNonQuery();
             }
         }
 

@@ -129,7 +129,7 @@ namespace WelroFen.Targets
 			cmd.Parameters.Add("pLineNumber", OdbcType.VarChar, 100).Value = entry.LineNumber;
 			// MaxEntries of zero or less turns pruning off inside the procedure.
 			cmd.Parameters.Add("pMaxEntries", OdbcType.Int).Value = MaxEntries;
-			cmd.ExecuteNonQuery();
+			using (cmd) cmd.ExecuteNonQuery();
 		}
 
 		/// <summary>

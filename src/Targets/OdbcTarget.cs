@@ -109,7 +109,7 @@ namespace WelroFen.Targets
                 // insert that follows leaves 100. The method assumes ids are consecutive.
                 var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
-                cmd.ExecuteNonQuery();
+                using (cmd) cmd.ExecuteNonQuery();
             }
         }
 

@@ -92,7 +92,7 @@ namespace WelroFen.Targets
             p = cmd.Parameters.Add(ParameterCharacter + "LineNumber", OleDbType.VarChar, 100);
             p.Value = entry.LineNumber;
 
-            cmd.ExecuteNonQuery();
+            using (cmd) cmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace WelroFen.Targets
                 // assumes ids are consecutive.
                 var cmd = new OleDbCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
-                cmd.ExecuteNonQuery();
+                using (cmd) cmd.ExecuteNonQuery();
             }
         }
 

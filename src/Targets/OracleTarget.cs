@@ -127,7 +127,7 @@ namespace WelroFen.Targets
 			cmd.Parameters.Add("pCallingMethod", OleDbType.VarChar).Value = entry.CallingMethod;
 			cmd.Parameters.Add("pLineNumber", OleDbType.VarChar).Value = entry.LineNumber;
 			cmd.Parameters.Add("pMaxEntries", OleDbType.Numeric).Value = MaxEntries;
-			cmd.ExecuteNonQuery();
+			using (cmd) cmd.ExecuteNonQuery();
 		}
 
 		public bool TableExists(string tableName)

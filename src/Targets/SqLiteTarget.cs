@@ -89,7 +89,7 @@ namespace WelroFen.Targets
             p = cmd.Parameters.Add("?", OdbcType.VarChar, 100);
             p.Value = entry.LineNumber;
 
-            cmd.ExecuteNonQuery();
+            using (cmd) cmd.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace WelroFen.Targets
                 // ids leave fewer rows.
                 var cmd = new OdbcCommand("delete from " + TableName + " where LogId <= (select max(LogID) from " + TableName + ") - " + (MaxEntries - 1), _conn);
                 cmd.CommandType = CommandType.Text;
-                cmd.ExecuteNonQuery();
+                using (cmd) cmd.ExecuteNonQuery();
             }
         }
 
