@@ -110,7 +110,7 @@ namespace WelroFen
         public void SaveConfigurationToXmlFile()
         {
             // A relative file name, so it resolves against the process's current directory.
-            ConfigurationLogic.SerializeToXml(Log.Config, "Log.Config");
+            ConfigurationLogic.SerializeToXml(Log.Config, ConfigurationLogic.CONFIG_FILE_NAME);
         }
 
         public void SaveConfigurationToXmlFile(string filePath)

@@ -52,7 +52,7 @@ namespace WelroFen
 
             // The %Name% tokens are placeholders replaced per entry; %NewLine% ends each entry, so
             // a format without it joins entries together.
-            DefaultMessageFormat = "%Indent%[%LogTime%] %Message%, Last Milliseconds: %TotalMilliseconds% [%LogLevel%] Machine: %MachineName% User: %UserName% Process: %ProcessName% CallingMethod: %CallingMethod% LineNumber: %LineNumber% %Additional%%NewLine%";
+            DefaultMessageFormat = MessageFormatList.DefaultMessageFormat;
 
             DefaultLoggingMode = LoggingMode.Synchronous;
 

@@ -498,12 +498,12 @@ namespace WelroFen.Targets
         {
             // The escaping depends on the template matching one of these exact strings; any change
             // to the template, even whitespace, turns XML escaping off.
-            if (MessageFormat == "<log4j:event logger=\"%LoggerName%\" timestamp=\"%MillisecondsSince1970%\" level=\"%LogLevel%\" thread=\"%ProcessName%\"><log4j:message>%Message%</log4j:message><log4j:properties><log4j:data name=\"log4jmachinename\" value=\"%MachineName%\" /><log4j:data name=\"log4net:HostName\" value=\"%CurrentAppDomain%\" /><log4j:data name=\"log4net:UserName\" value=\"%UserName%\" /><log4j:data name=\"log4japp\" value=\"%AssemblyName%\" /></log4j:properties><log4j:locationInfo class=\"%Namespace%.%ClassName%\" method=\"%MethodName%\" file=\"%FileName%\" line=\"%LineNumber%\" /></log4j:event>%NewLine%"
-                || MessageFormat == "<log4net:event logger=\"%LoggerName%\" timestamp=\"%8601DateFormat%\" level=\"%LogLevel%\" thread=\"%ProcessName%\" domain=\"%CurrentAppDomain%\" username=\"%UserName%\"><log4net:message>%Message%</log4net:message><log4net:properties><log4net:data name=\"log4jmachinename\" value=\"%MachineName%\" /><log4net:data name=\"log4net:HostName\" value=\"%CurrentAppDomain%\" /><log4net:data name=\"log4net:UserName\" value=\"%UserName%\" /><log4net:data name=\"log4japp\" value=\"%AssemblyName%\" /></log4net:properties><log4net:locationInfo class=\"%Namespace%.%ClassName%\" method=\"%MethodName%\" file=\"%FileName%\" line=\"%LineNumber%\" /></log4net:event>%NewLine%")
+            if (MessageFormat == MessageFormatList.XmlLog4jLayout
+                || MessageFormat == MessageFormatList.XmlLog4NetLayout)
                 return Common.Util.ReplaceXMLCharacters(field);
 
             // CSV escaping applies only when the template is exactly this default CSV layout.
-            if (MessageFormat == "%LogTime%,%Message%,%Additional%,%TotalMilliseconds%,%LogLevel%,%MachineName%,%UserName%,%ProcessName%,%CallingMethod%,%LineNumber%%NewLine%")
+            if (MessageFormat == MessageFormatList.CsvFormat)
                 return Common.Util.EscapeCsvCharacters(field);
 
             return field;

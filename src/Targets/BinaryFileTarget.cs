@@ -338,7 +338,7 @@ namespace WelroFen.Targets
 
                 try
                 {
-                    if (reader.BaseStream.Length < 12) return false; //Minumum file size incase no entries were logged.
+                    if (reader.BaseStream.Length < HEADER_SIZE) return false; //Minumum file size incase no entries were logged.
 
                     reader.BaseStream.Position = 0;
                     int indexSize = reader.ReadInt32();
@@ -346,7 +346,7 @@ namespace WelroFen.Targets
 
                     long entriesCount = reader.ReadInt64();
                     // A file with no entries must be exactly the 12-byte header.
-                    if (entriesCount < 0 || (entriesCount == 0 && reader.BaseStream.Length != 12)) return false;
+                    if (entriesCount < 0 || (entriesCount == 0 && reader.BaseStream.Length != HEADER_SIZE)) return false;
 
                     // Counts partly filled sections too. Example: 70 entries with size 32 give 3
                     // sections.

@@ -27,7 +27,7 @@ namespace WelroFen.Targets
             // The header columns must stay in the same order as the placeholders in MessageFormat.
             Header = string.Format("Log Time,Message,Additional,Total Milliseconds,Log Level,Machine Name,User Name,Process Name,Calling Method,Line Number{0}", Environment.NewLine);
             Footer = string.Empty;
-            MessageFormat = "%LogTime%,%Message%,%Additional%,%TotalMilliseconds%,%LogLevel%,%MachineName%,%UserName%,%ProcessName%,%CallingMethod%,%LineNumber%%NewLine%";
+            MessageFormat = MessageFormatList.CsvFormat;
         }
 
         

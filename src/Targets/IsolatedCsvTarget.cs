@@ -52,7 +52,7 @@ namespace WelroFen.Targets
             Header = "Log Time,Message,Additional,Total Milliseconds,Log Level,Machine Name,User Name,Process Name,Calling Method,Line Number" + Environment.NewLine;
             // CSV has no closing section, so the footer is empty.
             Footer = string.Empty;
-            MessageFormat = "%LogTime%,%Message%,%Additional%,%TotalMilliseconds%,%LogLevel%,%MachineName%,%UserName%,%ProcessName%,%CallingMethod%,%LineNumber%%NewLine%";
+            MessageFormat = MessageFormatList.CsvFormat;
         }
 
         /// <summary>

@@ -19,8 +19,7 @@ namespace WelroFen.Targets
             CurrentIpAddress = "127.0.0.1";
             // The element names use the log4net prefix and keep the case the viewer expects. The
             // timestamp uses the ISO 8601 placeholder rather than milliseconds.
-            MessageFormat =
-               @"<log4net:event logger=""%LoggerName%"" timestamp=""%8601DateFormat%"" level=""%LogLevel%"" thread=""%ProcessName%"" domain=""%CurrentAppDomain%"" username=""%UserName%""><log4net:message>%Message%</log4net:message><log4net:properties><log4net:data name=""log4jmachinename"" value=""%MachineName%"" /><log4net:data name=""log4net:HostName"" value=""%CurrentAppDomain%"" /><log4net:data name=""log4net:UserName"" value=""%UserName%"" /><log4net:data name=""log4japp"" value=""%AssemblyName%"" /></log4net:properties><log4net:locationInfo class=""%Namespace%.%ClassName%"" method=""%MethodName%"" file=""%FileName%"" line=""%LineNumber%"" /></log4net:event>%NewLine%";
+            MessageFormat = MessageFormatList.XmlLog4NetLayout;
             // The listening side must be set to the same port, 878.
             Port = 878;
         }

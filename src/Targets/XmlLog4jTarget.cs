@@ -15,16 +15,14 @@ namespace WelroFen.Targets
             Name = nameof(XmlLog4jTarget);
             // The timestamp is milliseconds since 1970, which the log4j XML format uses. Both
             // constructors must keep this template the same.
-            MessageFormat =
-                "<log4j:event logger=\"%LoggerName%\" timestamp=\"%MillisecondsSince1970%\" level=\"%LogLevel%\" thread=\"%ProcessName%\"><log4j:message>%Message%</log4j:message><log4j:properties><log4j:data name=\"log4jmachinename\" value=\"%MachineName%\" /><log4j:data name=\"log4net:HostName\" value=\"%CurrentAppDomain%\" /><log4j:data name=\"log4net:UserName\" value=\"%UserName%\" /><log4j:data name=\"log4japp\" value=\"%AssemblyName%\" /></log4j:properties><log4j:locationInfo class=\"%Namespace%.%ClassName%\" method=\"%MethodName%\" file=\"%FileName%\" line=\"%LineNumber%\" /></log4j:event>%NewLine%";
+            MessageFormat = MessageFormatList.XmlLog4jLayout;
         }
 
         public XmlLog4jTarget(string path)
             : base(path)
         {
             Name = nameof(XmlLog4jTarget);
-            MessageFormat =
-                "<log4j:event logger=\"%LoggerName%\" timestamp=\"%MillisecondsSince1970%\" level=\"%LogLevel%\" thread=\"%ProcessName%\"><log4j:message>%Message%</log4j:message><log4j:properties><log4j:data name=\"log4jmachinename\" value=\"%MachineName%\" /><log4j:data name=\"log4net:HostName\" value=\"%CurrentAppDomain%\" /><log4j:data name=\"log4net:UserName\" value=\"%UserName%\" /><log4j:data name=\"log4japp\" value=\"%AssemblyName%\" /></log4j:properties><log4j:locationInfo class=\"%Namespace%.%ClassName%\" method=\"%MethodName%\" file=\"%FileName%\" line=\"%LineNumber%\" /></log4j:event>%NewLine%";
+            MessageFormat = MessageFormatList.XmlLog4jLayout;
         }
 
         protected override string Extension { get { return ".xml"; } }
