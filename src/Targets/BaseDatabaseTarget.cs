@@ -16,7 +16,7 @@ namespace WelroFen.Targets
 		private string _tableName;
 		private bool _initialized = false;
 		private bool _setup = false;
-		private int maxEntries;
+		private int _maxEntries;
 
 		#endregion
 
@@ -114,11 +114,11 @@ namespace WelroFen.Targets
 		{
 			get
 			{
-				return maxEntries;
+				return _maxEntries;
 			}
 			set
 			{
-				maxEntries = value;
+				_maxEntries = value;
 			}
 		}
 

@@ -39,8 +39,8 @@ namespace WelroFen.Targets
 		private int _maxArchiveFiles;
 		private int _fileRollingMaxSize;
 		private RollingTimePeriod _fileRollingTimePeriod;
-		private string _header2;
-		private string _footer2;
+		private string _headerText;
+		private string _footerText;
 		private static readonly object _locker = new object();
 		private DateTime _lastLogTime = DateTime.MinValue;
 		private Timer _closeTimer;
@@ -238,11 +238,11 @@ namespace WelroFen.Targets
 		{
 			get
 			{
-				return _header2;
+				return _headerText;
 			}
 			set
 			{
-				_header2 = value;
+				_headerText = value;
 			}
 		}
 
@@ -253,11 +253,11 @@ namespace WelroFen.Targets
 		{
 			get
 			{
-				return _footer2;
+				return _footerText;
 			}
 			set
 			{
-				_footer2 = value;
+				_footerText = value;
 			}
 		}
 

@@ -28,8 +28,8 @@ namespace WelroFen.Targets
 		private IsolatedStorageFileStream _fileStream;
 		private string _currentLine;
 		private string _logFilePath;
-		private string _header2;
-		private string _footer2;
+		private string _headerText;
+		private string _footerText;
 
 		#endregion
 
@@ -95,11 +95,11 @@ namespace WelroFen.Targets
 		{
 			get
 			{
-				return _header2;
+				return _headerText;
 			}
 			set
 			{
-				_header2 = value;
+				_headerText = value;
 			}
 		}
 
@@ -110,11 +110,11 @@ namespace WelroFen.Targets
 		{
 			get
 			{
-				return _footer2;
+				return _footerText;
 			}
 			set
 			{
-				_footer2 = value;
+				_footerText = value;
 			}
 		}
 

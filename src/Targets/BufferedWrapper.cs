@@ -90,8 +90,8 @@ namespace WelroFen.Targets
         /// </summary>
         public void CloseConnection()
         {
-            ICloseConnection tmp = WrappedTarget as ICloseConnection;
-            if (tmp != null) tmp.CloseConnection();
+            ICloseConnection closeConnection = WrappedTarget as ICloseConnection;
+            if (closeConnection != null) closeConnection.CloseConnection();
         }
     }
 }

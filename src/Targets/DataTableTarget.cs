@@ -37,7 +37,7 @@ namespace WelroFen.Targets
             set { _dataTable = value; }
         }
 
-        private void Initialized()
+        private void InitializeColumns()
         {
             // The columns go into the current table, so a DataTable read or assigned from outside
             // before the first entry is the one that gets rows.
@@ -69,11 +69,11 @@ namespace WelroFen.Targets
         /// false if there was an error</returns>
         public override bool LogMessage(LogEntry entry)
         {
-            // The flag makes Initialized run only once, so later entries keep going into the same
+            // The flag makes InitializeColumns run only once, so later entries keep going into the same
             // table.
             if (!_initialized)
             {
-                Initialized();
+                InitializeColumns();
                 _initialized = true;
             }
 

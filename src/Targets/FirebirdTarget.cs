@@ -122,9 +122,9 @@ namespace WelroFen.Targets
             var cmd = new OdbcCommand(sqlCmd, _conn) {CommandType = CommandType.Text};
             var p = cmd.Parameters.Add("?", OdbcType.VarChar, 255);
             p.Value = tableName.ToUpper();
-            object rowCount = cmd.ExecuteScalar();
+            object found = cmd.ExecuteScalar();
             // No row means ExecuteScalar returned null, which means the table does not exist.
-            return (rowCount != null && rowCount != DBNull.Value);
+            return (found != null && found != DBNull.Value);
         }
 
         /// <summary>

@@ -71,30 +71,30 @@ namespace WelroFen.Targets
 		/// <returns>The Colour at which to format the text</returns>
 		private Color GetLogColor(LogEntry entry)
 		{
-			Color turnColor;
+			Color color;
 			switch (entry.Level)
 			{
 				case LoggingLevel.DEBUG:
-					turnColor = Color.Black;
+					color = Color.Black;
 					break;
 				case LoggingLevel.ERROR:
-					turnColor = Color.DarkRed;
+					color = Color.DarkRed;
 					break;
 				case LoggingLevel.INFO:
-					turnColor = Color.DarkGreen;
+					color = Color.DarkGreen;
 					break;
 				case LoggingLevel.WARN:
-					turnColor = Color.DarkBlue;
+					color = Color.DarkBlue;
 					break;
 				case LoggingLevel.FATAL:
-					turnColor = Color.DarkRed;
+					color = Color.DarkRed;
 					break;
 				default:
 					// Any level not listed throws, so adding a LoggingLevel means adding a colour
 					// here.
 					throw new Exception(string.Format("Need to add a new color for the ANSI Logger, New LogLevel: {0}", entry.Level));
 			}
-			return turnColor;
+			return color;
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace WelroFen.Targets
         /// Holds the one connection used by every command of this target. It must be open before
         /// any insert, lookup or create call.
         /// </summary>
-        SqlConnection conn = null;
+        SqlConnection _conn = null;
 
         #region Fields
         /// <summary>
@@ -60,7 +60,7 @@ namespace WelroFen.Targets
         }
 
         /// <summary>
-        /// Kept out of XML serialization, and conn is private, so a deserialized target starts with
+        /// Kept out of XML serialization, and _conn is private, so a deserialized target starts with
         /// no connection.
         /// </summary>
         [XmlIgnore]
@@ -68,13 +68,13 @@ namespace WelroFen.Targets
         {
             get
             {
-                return conn;
+                return _conn;
             }
             set
             {
                 // Any value that is not a SqlConnection throws InvalidCastException here. Null is
                 // accepted and clears the connection.
-                conn = (SqlConnection)value;
+                _conn = (SqlConnection)value;
             }
         }
 
@@ -101,15 +101,15 @@ namespace WelroFen.Targets
         /// </summary>
         public override void OpenConnection(string connectionString)
         {
-            if (conn == null)
+            if (_conn == null)
             {
-                conn = new SqlConnection(connectionString);
-                conn.Open();
+                _conn = new SqlConnection(connectionString);
+                _conn.Open();
             }
             else
             {
-                if (conn.State == ConnectionState.Closed)
-                    conn.Open();
+                if (_conn.State == ConnectionState.Closed)
+                    _conn.Open();
             }
         }
 
@@ -122,7 +122,7 @@ namespace WelroFen.Targets
         {
             // Parameters bind to the procedure by name, so their order does not matter. Each name
             // and type must still match the procedure built by CreateStoredProcedure.
-            SqlCommand cmd = new SqlCommand(StoredProcedureName, conn);
+            SqlCommand cmd = new SqlCommand(StoredProcedureName, _conn);
             cmd.CommandType = CommandType.StoredProcedure;
             cmd.Parameters.Add("@Message", SqlDbType.Text).Value = entry.Message;
 
@@ -155,7 +155,7 @@ namespace WelroFen.Targets
         {
             // TABLE_NAME holds the name without its schema, so "log.AppLog" is looked up as
             // "AppLog" in every schema. A null name is sent as DBNull and matches no row.
-            SqlCommand cmd = new SqlCommand("SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_NAME=@tableName", conn);
+            SqlCommand cmd = new SqlCommand("SELECT 1 FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE='BASE TABLE' AND TABLE_NAME=@tableName", _conn);
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.Add("@tableName", SqlDbType.NVarChar, 128).Value = (object)tableName?.Substring(tableName.IndexOf('.') + 1).Trim('[', ']') ?? DBNull.Value;
             SqlDataAdapter adapter = new SqlDataAdapter(cmd);
@@ -205,13 +205,13 @@ namespace WelroFen.Targets
             // type.
             if (UseDateTimeOffset)
                 sql = sql.Replace("[datetime]", "[datetimeoffset]");
-            SqlCommand cmd = new SqlCommand(sql, conn);
+            SqlCommand cmd = new SqlCommand(sql, _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
 
             // The key can only be added once the table exists. The constraint name repeats the
             // table name so each log table gets its own PK_ name.
-            cmd = new SqlCommand("ALTER TABLE " + fixedTableName + " ADD CONSTRAINT PK_" + uniqueConstraintName + " PRIMARY KEY CLUSTERED (LogID) ON [PRIMARY]", conn);
+            cmd = new SqlCommand("ALTER TABLE " + fixedTableName + " ADD CONSTRAINT PK_" + uniqueConstraintName + " PRIMARY KEY CLUSTERED (LogID) ON [PRIMARY]", _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
         }
@@ -221,7 +221,7 @@ namespace WelroFen.Targets
         /// <returns></returns>
         public bool StoredProcedureExists(string storedProcedureName)
         {
-            SqlCommand cmd = new SqlCommand("SELECT name FROM sysobjects WHERE xtype = 'P' AND name = @name", conn);
+            SqlCommand cmd = new SqlCommand("SELECT name FROM sysobjects WHERE xtype = 'P' AND name = @name", _conn);
             cmd.CommandType = CommandType.Text;
             cmd.Parameters.Add("@name", SqlDbType.NVarChar, 128).Value = (object)storedProcedureName ?? DBNull.Value;
             SqlDataAdapter adapter = new SqlDataAdapter(cmd);
@@ -269,11 +269,11 @@ namespace WelroFen.Targets
 
             // Drop and create run as separate batches because CREATE PROCEDURE must be the first
             // statement in its batch.
-            SqlCommand cmd = new SqlCommand(sqlDrop, conn);
+            SqlCommand cmd = new SqlCommand(sqlDrop, _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
 
-            cmd = new SqlCommand(sql, conn);
+            cmd = new SqlCommand(sql, _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
         }
@@ -285,7 +285,7 @@ namespace WelroFen.Targets
         {
             // TRUNCATE also resets the IDENTITY seed, so LogID restarts at 1 and the trimming
             // arithmetic starts over.
-            SqlCommand cmd = new SqlCommand("Truncate Table " + tableName, conn);
+            SqlCommand cmd = new SqlCommand("Truncate Table " + tableName, _conn);
             cmd.CommandType = CommandType.Text;
             cmd.ExecuteNonQuery();
         }

@@ -88,13 +88,13 @@ namespace WelroFen.Targets
             string msg = FormatMessage(entry);
             // The end of the text before the append, with backward gravity, so it stays where the
             // new message begins whatever paragraphs the document holds.
-            var end = RichTextboxControl.Document.ContentEnd.GetInsertionPosition(LogicalDirection.Backward).GetPositionAtOffset(0, LogicalDirection.Backward);
+            var messageStart = RichTextboxControl.Document.ContentEnd.GetInsertionPosition(LogicalDirection.Backward).GetPositionAtOffset(0, LogicalDirection.Backward);
             RichTextboxControl.AppendText(msg);
 
             //modify selection
-            var start = RichTextboxControl.Document.ContentEnd;
+            var contentEnd = RichTextboxControl.Document.ContentEnd;
             // Selects from the new message to the end, then colours only that range by level.
-            RichTextboxControl.Selection.Select(end, start);
+            RichTextboxControl.Selection.Select(messageStart, contentEnd);
             RichTextboxControl.Selection.ApplyPropertyValue(System.Windows.Controls.Control.ForegroundProperty, new System.Windows.Media.SolidColorBrush(GetLogColor(entry)));
 			return true;
         }
