@@ -289,11 +289,9 @@ namespace WelroFen
         {
             var element = new TargetConfigurationElement();
 
-            PropertyInfo getInfo;
             PropertyInfo setInfo;
-            foreach (PropertyInfo info in target.GetType().GetProperties())
+            foreach (PropertyInfo getInfo in target.GetType().GetProperties())
             {
-                getInfo = info;
                 setInfo = element.GetType().GetProperty(getInfo.Name);
 
                 // Null values and values whose text is empty are not written, so they are left out

@@ -60,8 +60,6 @@ namespace WelroFen
 
             GetEnvironmentInfo = true;
 
-            GetEnvironmentInfo = true;
-
             DefaultBufferSize = 100;
 
             MaxDuplicates = 10;

@@ -95,11 +95,10 @@ namespace WelroFen.Targets
             if (MaxEntries > 0)
             {
                 string quotedTableName = QuoteTableName(TableName);
-                SqlCommand sqlCommand;
                 // Keeps the rows whose LogID is above max(LogID) - MaxEntries + 1, so the insert
                 // that follows leaves MaxEntries rows. Example: max 100 and MaxEntries 10 delete
                 // ids up to 91, keeping 9 rows if ids have no gaps.
-                sqlCommand = new SqlCommand("delete from " + quotedTableName + " where LogId <= (select max(LogID) from " + quotedTableName + ") - " + (MaxEntries - 1), _conn);
+                SqlCommand sqlCommand = new SqlCommand("delete from " + quotedTableName + " where LogId <= (select max(LogID) from " + quotedTableName + ") - " + (MaxEntries - 1), _conn);
                 sqlCommand.CommandType = CommandType.Text;
                 sqlCommand.ExecuteNonQuery();
             }

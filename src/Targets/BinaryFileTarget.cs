@@ -421,7 +421,7 @@ namespace WelroFen.Targets
                 finally
                 {
                     if (reader != null)
-                        ((IDisposable)reader).Dispose();
+                        reader.Dispose();
                 }
             }
 
@@ -495,7 +495,7 @@ namespace WelroFen.Targets
 
                     writerEntry.BaseStream.Position = 0;
                     writerEntry.Write(Convert.ToInt32(writerEntry.BaseStream.Length - 4)); // Data length
-                    return msEntry.ToArray(); ;
+                    return msEntry.ToArray();
                 }
             }
         }

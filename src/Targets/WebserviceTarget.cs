@@ -300,10 +300,9 @@ namespace WelroFen.Targets
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
             // Read the response stream
-            string responseContent;
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
             {
-                responseContent = reader.ReadToEnd();
+                reader.ReadToEnd();
             }
             return true;
         }
