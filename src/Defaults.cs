@@ -43,7 +43,7 @@ namespace WelroFen
 
             IgnoreDuplicates = false;
 
-            // A number without units in the code; Initialize sets it to 180.
+            // In seconds: a pushed method older than this is taken as abandoned.
             StackInactivityTimeout = 180;
 
             AutoIncreaseLevel = false;
@@ -64,7 +64,7 @@ namespace WelroFen
 
             MaxDuplicates = 10;
 
-            // Starts at one stack frame, a count kept in this setting.
+            // 1 takes the first frame outside this library as the caller.
             SkipFrames = 1;
         }
 

@@ -10,8 +10,8 @@ namespace WelroFen.Targets
         #region Fields (1) 
 
         /// <summary>
-        /// Set before Initialize runs, so the HttpContext is captured only on the first entry and
-        /// is never taken again for later requests.
+        /// Set before Initialize first runs; after that the HttpContext is taken again only when
+        /// another request is current.
         /// </summary>
         private bool _initialized;
 

@@ -79,8 +79,8 @@ namespace WelroFen.Targets
             output.WriteLine("}");
 
             output.WriteLine("");
-            // These selectors are upper case and there is no Fatal rule, so they differ from
-            // HtmlTarget's stylesheet; row classes must match one set.
+            // Unlike HtmlTarget's stylesheet this one has no FATAL rule, so FATAL rows stay
+            // uncoloured; row classes must match these upper-case selectors.
             output.WriteLine(".DEBUG");
             output.WriteLine("{");
             output.WriteLine("\tbackground-color: #99FFCC;");
